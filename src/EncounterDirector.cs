@@ -328,9 +328,9 @@ namespace Schedule1Opps
         private static void UpdateApproach(OppsEngine engine, PlayerSensor sensor, ModSettings settings, int day, float now, bool ledgerOpen)
         {
             // The record is re-read every call. The visit ends if the record is gone, ranked zero,
-            // no longer Offered, or if the NPC is dead or knocked out.
+            // no longer Active, or if the NPC is dead or knocked out.
             CustomerRecord record = engine.State.Find(_recordId);
-            if (record == null || record.Rank == 0 || record.Status != OppStatus.Offered
+            if (record == null || record.Rank == 0 || record.Status != OppStatus.Active
                 || _npc == null || _npc.Health == null || _npc.Health.IsDead || _npc.Health.IsKnockedOut)
             {
                 Abandon(engine, day, "the opp is no longer available");
@@ -446,7 +446,7 @@ namespace Schedule1Opps
             // null, the visit is abandoned.
             if (!_opened && now - _arrivedAt >= ArrivalBeatSeconds)
             {
-                EncounterRecord enrolled = engine.BeginEncounter(record.Id, day, GameBridge.Cash());
+                Encounter enrolled = engine.BeginEncounter(record.Id, day, GameBridge.Cash());
                 if (enrolled != null)
                 {
                     _opened = true;

@@ -34,9 +34,10 @@ namespace Schedule1Opps
                         if (hostOk) ApplyCash(effect.Amount);
                         break;
 
-                    // Both kinds apply the same kind of relative change.
+                    // All three kinds apply the same kind of relative change.
                     case EffectKind.RelationshipChange:
                     case EffectKind.RecoveryRelation:
+                    case EffectKind.RumourSpread:
                         if (hostOk) ChangeRelationship(sensor, effect.RecordId, effect.Amount);
                         break;
 

@@ -15,7 +15,7 @@ internal static class HandoverCancelledPatch
     {
         // Does nothing when Instance is null, and logs any exception instead of letting it reach
         // the game's caller.
-        try { OppsMod.Instance?.HandleHandoverCancelled(__instance); }
+        try { OppsMod.Instance?.HandleHandoverCancelled(__instance, __instance.CurrentContract); }
         catch (Exception e) { OppsMod.Log("Cancelled handover observation failed: " + e); }
     }
 }

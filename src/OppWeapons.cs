@@ -8,6 +8,8 @@
  * pointer tracks what is armed and when a retry is allowed, and failed weapon IDs are skipped
  * until Reset; PhoneHooks separately adds a Harmony postfix to the phone home screen's Start.
  */
+using System;
+using System.Collections.Generic;
 using System.Text;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.AvatarFramework.Equipping;

@@ -18,6 +18,8 @@ using MelonLoader;
 using Schedule1Opps.Core;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Schedule1Opps.OppsMod), "Schedule1 Opps", "1.3.0", "Schedule1Opps")]
+
 namespace Schedule1Opps
 {
     /// <summary>Entry point: scene tick, save flow, deal hook, and phone integration.</summary>

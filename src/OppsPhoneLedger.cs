@@ -1330,7 +1330,7 @@ namespace Schedule1Opps
             {
                 case OppStatus.Active:
                     return "next move Day " + record.NextMoveDay;
-                case OppStatus.Cow:
+                case OppStatus.Cowed:
                     return "quiet until Day " + record.CowedUntilDay;
                 case OppStatus.Pacified:
                     // A negative PacifiedUntilDay means the pacification has no end date, shown as
@@ -1366,12 +1366,12 @@ namespace Schedule1Opps
             // Maps the encounter kind to the small gold heading; unlisted kinds read "A VISIT".
             switch (kind)
             {
-                case EncounterKind.Bill: return "A DEMAND";
+                case EncounterKind.TributeDue: return "A DEMAND";
                 case EncounterKind.Ultimatum: return "AN ULTIMATUM";
                 case EncounterKind.Shakedown: return "A SHAKEDOWN";
                 case EncounterKind.Return: return "THEY CAME BACK";
-                case EncounterKind.Duo: return "A JOINT BILL";
-                case EncounterKind.Offer: return "AN OFFER";
+                case EncounterKind.PactStrikes: return "A JOINT BILL";
+                case EncounterKind.TruceOffer: return "AN OFFER";
                 default: return "A VISIT";
             }
         }
@@ -1379,7 +1379,7 @@ namespace Schedule1Opps
         private static string EffectsSummary(List<Effect> effects)
         {
             // Folds a result's effects into at most three parts. Cash is summed with its sign,
-            // Touch and Purchase both count as relationship changes, and Rumor counts as rumours;
+            // every relationship kind counts as a relationship change, and RumourSpread as rumours;
             // other kinds are ignored.
             float cash = 0f;
             int touched = 0;
@@ -1389,9 +1389,10 @@ namespace Schedule1Opps
                 Effect effect = effects[i];
                 if (effect.Kind == EffectKind.Cash)
                     cash += effect.Amount;
-                else if (effect.Kind == EffectKind.Touch || effect.Kind == EffectKind.Purchase)
+                else if (effect.Kind == EffectKind.RelationshipChange || effect.Kind == EffectKind.RecoveryRelation
+                    || effect.Kind == EffectKind.SetRelationship)
                     touched++;
-                else if (effect.Kind == EffectKind.Rumor)
+                else if (effect.Kind == EffectKind.RumourSpread)
                     stories++;
             }
 

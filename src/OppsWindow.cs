@@ -642,7 +642,7 @@ namespace Schedule1Opps
                     return "next move Day " + record.NextMoveDay;
                 case OppStatus.Cowed:
                     return "quiet until Day " + record.CowedUntilDay;
-                case OppStatus.Paid:
+                case OppStatus.Pacified:
                     // A Paid record with a negative PacifiedUntilDay has no pacification end and
                     // reads "dormant".
                     return record.PacifiedUntilDay >= 0 ? "pacified until Day " + record.PacifiedUntilDay : "dormant";
@@ -769,7 +769,7 @@ namespace Schedule1Opps
                 case EncounterKind.TributeDue: return "A DEMAND";
                 case EncounterKind.Ultimatum: return "AN ULTIMATUM";
                 case EncounterKind.Shakedown: return "A SHAKEDOWN";
-                case EncounterKind.Visit: return "THEY CAME BACK";
+                case EncounterKind.Return: return "THEY CAME BACK";
                 case EncounterKind.PactStrikes: return "A JOINT BILL";
                 case EncounterKind.TruceOffer: return "AN OFFER";
                 default: return "A VISIT";
@@ -777,7 +777,7 @@ namespace Schedule1Opps
         }
 
         /// <summary>
-        /// Net cash is summed across all Cash effects. Relationship and CustomerDerail effects
+        /// Net cash is summed across all Cash effects. Relationship effects
         /// count together, and RumourSpread effects count on their own; other kinds are ignored.
         /// For example, +200, -50 and one relationship change give "+" followed by the money text
         /// for 150, then "1 relationship changed".
@@ -794,7 +794,8 @@ namespace Schedule1Opps
                 {
                     cash += effect.Amount;
                 }
-                else if (effect.Kind == EffectKind.Relationship || effect.Kind == EffectKind.CustomerDerail)
+                else if (effect.Kind == EffectKind.RelationshipChange || effect.Kind == EffectKind.RecoveryRelation
+                    || effect.Kind == EffectKind.SetRelationship)
                 {
                     relationships++;
                 }
