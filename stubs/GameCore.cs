@@ -3,7 +3,6 @@
 // (Il2CppScheduleOne.Persistence), TimeManager, MoneyManager, the Lobby and the police (Il2CppScheduleOne.Law).
 // Small working bodies only; members the host uses to build the world are marked "stand-in only".
 using System;
-using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 

@@ -232,9 +232,7 @@ namespace UnityEngine
         private static bool IsFindable(Object o)
         {
             GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-            if (go is null) return true;
-            if (!go.activeInHierarchy || !go.scene.IsValid()) return false;
-            return !(o is Behaviour b) || b.enabled;
+            return go is null || (go.activeInHierarchy && go.scene.IsValid());
         }
 
         /// <summary>Clones original (a GameObject with its whole hierarchy, or a component's GameObject) under parent.</summary>

@@ -85,13 +85,9 @@ namespace UnityEngine
     {
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
 
-        public static GUILayoutOption Width(float width) => new GUILayoutOption();
-
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
 
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
-
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.Record(text);
 
         /// <summary>Records "[text]"; true only for a click queued with GUI.QueueClick (and GUI.enabled).</summary>
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
@@ -99,8 +95,6 @@ namespace UnityEngine
             GUI.Record(GUI.enabled ? $"[{text}]" : $"[{text}] (disabled)");
             return GUI.TakeClick(text);
         }
-
-        public static bool Button(string text, params GUILayoutOption[] options) => Button(text, null, options);
 
         public static void Space(float pixels) { }
 

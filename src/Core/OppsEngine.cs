@@ -385,10 +385,13 @@ public sealed partial class OppsEngine
     {
         if (scaled) severity *= Balance.DifficultyScale;
         if (severity < 0.5f) return false;
+        // The score is capped at 100, so only the room left under the cap is added.
+        float room = 100f;
+        foreach (Grudge x in r.Grudges) room -= x.Severity;
+        float add = Math.Min(severity, room);
         Grudge? g = r.Grudges.Find(x => x.Kind == kind);
-        if (g == null) r.Grudges.Add(g = new Grudge { Kind = kind });
-        g.Severity = Math.Min(100f, g.Severity + severity);
-        g.Day = day;
+        if (g == null && add >= 0.5f) r.Grudges.Add(g = new Grudge { Kind = kind });
+        if (g != null && add > 0f) { g.Severity += add; g.Day = day; }
         Remember(r, day, memory);
         Dirty = true;
         return true;
