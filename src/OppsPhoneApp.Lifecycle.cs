@@ -48,7 +48,7 @@ namespace Schedule1Opps
             if (!this._loggedStartSeen)
             {
                 this._loggedStartSeen = true;
-                OppsMod.Log("[phone] home screen start seen; building the OPPS icon.");
+                OppsMod.Log("[phone] home screen start seen.");
             }
 
             IntPtr pointer = ((Il2CppObjectBase)home).Pointer;

@@ -70,6 +70,9 @@ namespace Il2CppScheduleOne.NPCs
             _networkedEquipper._allEquippedItems.Add(handler);
             return handler;
         }
+
+        /// <summary>Puts the held item away.</summary>
+        public void Unequip_Networked(EquippedItemHandler handler) => _networkedEquipper._allEquippedItems.Remove(handler);
     }
 
     /// <summary>An NPC's life state.</summary>
