@@ -402,7 +402,7 @@ namespace Schedule1Opps.Host
             if (given > 0) items.Add(new ProductItemInstance(_product, given, quality));
             Say("handing " + given + "/" + asked + " at quality " + quality + " to " + customer.NPC.FullName
                 + " for " + contract.Payment.ToString("0.##", CultureInfo.InvariantCulture));
-            customer.ProcessHandover(contract, items, true, false);
+            customer.ReceiveHandover(contract, items);
         }
 
         private void Cancel(string id)

@@ -299,12 +299,11 @@ namespace Il2CppScheduleOne.Economy
         public Contract CurrentContract { get; set; }
 
         /// <summary>
-        /// Completes a handover: the customer pays the contract's payment for the matched share, the relationship moves
+        /// Stand-in only: the handover screen's outcome. The customer judges the items first - the relationship moves
         /// (+0.25 for a full order at or above the customer's standards, otherwise down with the shortfall and with each
-        /// quality tier below standards), the delivery counts, and the contract ends.
+        /// quality tier below standards) - and then the game processes the handover.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ProcessHandover(Contract contract, Il2CppItemList items, bool handoverByPlayer, bool giftHandover)
+        public void ReceiveHandover(Contract contract, Il2CppItemList items)
         {
             int units = 0;
             float match = contract != null ? contract.GetProductListMatch(items, ref units) : 1f;
@@ -316,6 +315,15 @@ namespace Il2CppScheduleOne.Economy
 
             float delta = match >= 0.999f && lowest >= standard ? 0.25f : -(1f - match) - 0.25f * (standard - lowest);
             NPC?.RelationData?.ChangeRelationship(delta);
+            ProcessHandover(contract, items, true, false);
+        }
+
+        /// <summary>Completes a handover: the customer pays the contract's payment for the matched share, the delivery counts, and the contract ends.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProcessHandover(Contract contract, Il2CppItemList items, bool handoverByPlayer, bool giftHandover)
+        {
+            int units = 0;
+            float match = contract != null ? contract.GetProductListMatch(items, ref units) : 1f;
             if (contract != null && !giftHandover)
                 Money.MoneyManager.Instance?.ChangeCashBalance(contract.Payment * match);
             CompletedDeliveries++;

@@ -20,9 +20,6 @@ namespace Il2CppSystem
         public System.Delegate ManagedDelegate;
 
         public Delegate(System.Delegate managed) { ManagedDelegate = managed; }
-
-        /// <summary>Calls the wrapped delegate with the given arguments.</summary>
-        public object DynamicInvoke(params object[] args) => ManagedDelegate?.DynamicInvoke(args);
     }
 
     public class MulticastDelegate : Delegate
@@ -87,17 +84,9 @@ namespace Il2CppSystem.Collections.Generic
 
         public bool Remove(T item) => _items.Remove(item);
 
-        public void RemoveAt(int index) => _items.RemoveAt(index);
-
         public bool Contains(T item) => _items.Contains(item);
 
-        public int IndexOf(T item) => _items.IndexOf(item);
-
-        public void Insert(int index, T item) => _items.Insert(index, item);
-
         public void Clear() => _items.Clear();
-
-        public T[] ToArray() => _items.ToArray();
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 

@@ -94,25 +94,18 @@ namespace MelonLoader
         {
             foreach (var c in Categories)
                 if (c.Identifier == identifier) return c;
-            var category = new MelonPreferences_Category(identifier, display_name);
+            var category = new MelonPreferences_Category(identifier);
             Categories.Add(category);
             return category;
         }
 
         public static void Save() { }
 
-        /// <summary>Stand-in only: every entry of every category, in creation order.</summary>
-        public static List<MelonPreferences_Entry> GetAllEntries()
+        /// <summary>The entry with this identifier in any category (exact match first, then ignoring case), or null.</summary>
+        private static MelonPreferences_Entry FindEntry(string identifier)
         {
             var all = new List<MelonPreferences_Entry>();
             foreach (var c in Categories) all.AddRange(c.Entries);
-            return all;
-        }
-
-        /// <summary>Stand-in only: the entry with this identifier in any category (exact match first, then ignoring case), or null.</summary>
-        public static MelonPreferences_Entry FindEntry(string identifier)
-        {
-            var all = GetAllEntries();
             foreach (var e in all)
                 if (e.Identifier == identifier) return e;
             foreach (var e in all)
@@ -180,21 +173,16 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
-        {
-            Identifier = identifier;
-            DisplayName = displayName;
-        }
+        internal MelonPreferences_Category(string identifier) { Identifier = identifier; }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         /// <summary>Creates an entry whose Value starts at default_value, or returns the existing one with this identifier.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             foreach (var e in Entries)
                 if (e.Identifier == identifier && e is MelonPreferences_Entry<T> existing) return existing;
-            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value, display_name, description);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             Entries.Add(entry);
             return entry;
         }
@@ -202,43 +190,26 @@ namespace MelonLoader
 
     public abstract class MelonPreferences_Entry
     {
-        protected MelonPreferences_Entry(MelonPreferences_Category category, string identifier, string displayName, string description)
-        {
-            Category = category;
-            Identifier = identifier;
-            DisplayName = displayName;
-            Description = description;
-        }
+        protected MelonPreferences_Entry(string identifier) { Identifier = identifier; }
 
-        public MelonPreferences_Category Category { get; }
         public string Identifier { get; }
-        public string DisplayName { get; }
-        public string Description { get; }
 
-        public abstract Type ValueType { get; }
+        internal abstract Type ValueType { get; }
 
         /// <summary>The value as object; setting needs an object of ValueType.</summary>
-        public abstract object BoxedValue { get; set; }
+        internal abstract object BoxedValue { set; }
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T defaultValue, string displayName, string description)
-            : base(category, identifier, displayName, description)
-        {
-            DefaultValue = defaultValue;
-            Value = defaultValue;
-        }
+        internal MelonPreferences_Entry(string identifier, T defaultValue) : base(identifier) { Value = defaultValue; }
 
         public T Value { get; set; }
 
-        public T DefaultValue { get; }
+        internal override Type ValueType => typeof(T);
 
-        public override Type ValueType => typeof(T);
-
-        public override object BoxedValue
+        internal override object BoxedValue
         {
-            get => Value;
             set => Value = (T)value;
         }
     }

@@ -41,7 +41,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
 
         internal static void Advance(float dt)
         {
@@ -202,10 +201,6 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal virtual void DestroyNow()
         {
             Destroyed = true;
@@ -336,8 +331,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public int layer { get; set; }
-
-        public string tag { get; set; } = "Untagged";
 
         public bool activeSelf => _activeSelf;
 
@@ -470,8 +463,6 @@ namespace UnityEngine
             set { if (GameObjectField is null) base.name = value; else GameObjectField.name = value; }
         }
 
-        public string tag => GameObjectField?.tag;
-
         public T GetComponent<T>() => GameObjectField.GetComponent<T>();
 
         public T[] GetComponents<T>() => GameObjectField.GetComponents<T>();
@@ -517,7 +508,7 @@ namespace UnityEngine
     }
 
     /// <summary>Place in the hierarchy: parent, ordered children, position (parent position + local offset; rotation and scale do not propagate).</summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform ParentField;
         internal System.Collections.Generic.List<Transform> Children = new System.Collections.Generic.List<Transform>();
@@ -528,8 +519,6 @@ namespace UnityEngine
             get => ParentField;
             set => SetParent(value, true);
         }
-
-        public Transform root => ParentField is null ? this : ParentField.root;
 
         public int childCount => Children.Count;
 
@@ -559,8 +548,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 right => rotation * Vector3.right;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -600,15 +587,6 @@ namespace UnityEngine
         public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public bool IsChildOf(Transform other)
-        {
-            for (var t = this; !(t is null); t = t.ParentField)
-                if (ReferenceEquals(t, other)) return true;
-            return false;
-        }
-
-        public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
         /// <summary>Moves place, parent and children of the transform being replaced onto this one.</summary>
         internal void TakeOver(Transform old)

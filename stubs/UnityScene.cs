@@ -40,7 +40,6 @@ namespace UnityEngine.AI
     {
         public Vector3 position { get; set; }
         public bool hit { get; set; }
-        public float distance { get; set; }
     }
 
     public class NavMeshPath
@@ -57,7 +56,7 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, hit = true, distance = 0f };
+            hit = new NavMeshHit { position = sourcePosition, hit = true };
             return true;
         }
 
@@ -102,7 +101,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; set; }
-        public Vector3 point { get; set; }
     }
 
     public class Collider : Component
@@ -200,9 +198,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y) =>
-            x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : default;
-
         public void SetPixels32(Color32[] colors)
         {
             for (var i = 0; i < Math.Min(colors.Length, _pixels.Length); i++)
@@ -216,11 +211,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite();
     }
 
     public static class Resources

@@ -11,9 +11,6 @@ namespace UnityEngine.Events
         internal readonly List<System.Action> Listeners = new List<System.Action>();
 
         public void RemoveAllListeners() => Listeners.Clear();
-
-        /// <summary>Stand-in only: number of listeners currently added.</summary>
-        public int ListenerCount => Listeners.Count;
     }
 
     public class UnityEvent : UnityEventBase
