@@ -99,7 +99,7 @@ public class EngineRulesTests
         Assert.True(result.Accepted);
         Assert.Equal(OppStatus.Turned, first.Status);
         Assert.Equal(OppStatus.Active, second.Status);
-        Assert.Equal(heat - 3f, engine.Notoriety, 3); // cut loose -3; the promoted opp's rank replaces the turned one's
+        Assert.Equal(heat - 3f + 4f, engine.Notoriety, 3); // cut loose -3; the promoted opp's rank adds 4
     }
 
     [Fact]
@@ -161,8 +161,8 @@ public class EngineRulesTests
         DueDemand(engine, r);
         heat = engine.Notoriety;
         var refused = engine.Resolve(ResolutionKind.Refuse, engine.State.LastDay, 0f);
-        Assert.Equal(2, r.Rank);
-        Assert.Equal(heat + 3f + 4f, engine.Notoriety, 3); // refusal +3; the rank it adds is 4 more
+        Assert.Equal(1, r.Rank);
+        Assert.Equal(heat + 3f, engine.Notoriety, 3);
         Assert.Equal(engine.Balance.InterestRate, r.TributeBump, 3);
 
         var late = DueDemand(engine, r);
@@ -172,6 +172,7 @@ public class EngineRulesTests
         Assert.Single(auto);
         Assert.True(auto[0].Accepted);
         Assert.Null(engine.PendingEncounter);
+        Assert.Equal(2, r.Rank); // the second strike raises the rank, and the rank adds 4 heat
         Assert.Equal(heat + 5f + 4f, engine.Notoriety, 3);
     }
 

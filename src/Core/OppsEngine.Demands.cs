@@ -281,7 +281,7 @@ public sealed partial class OppsEngine
                     AddHeat(HeatFailedThreat);
                     AddGrudge(r, GrudgeKind.Refused, 15f, day, "Called your bluff.", true);
                     AddScar(r, ScarKind.Unafraid, day);
-                    RankUp(r, day, "a threat that failed");
+                    Strike(r, day, "a threat that failed");
                     r.NextMoveDay = day + Interval(r);
                     Touch(result, r, EffectKind.RelationshipChange, -0.1f);
                 }
@@ -310,7 +310,7 @@ public sealed partial class OppsEngine
                 foreach (CustomerRecord p in parties)
                 {
                     AddGrudge(p, GrudgeKind.Refused, 10f, day, ignored ? "You let the deadline pass." : "You told them no.", true);
-                    RankUp(p, day, ignored ? "an ignored demand" : "a refusal");
+                    Strike(p, day, ignored ? "an ignored demand" : "a refusal");
                     p.NextMoveDay = day + Interval(p);
                     p.ReturnedDay = -1;
                     Touch(result, p, EffectKind.RelationshipChange, -0.1f);
@@ -321,6 +321,13 @@ public sealed partial class OppsEngine
         AddLog(day, result.LogLine);
         Dirty = true;
         return result;
+    }
+
+    /// <summary>Refusals, ignored deadlines and failed threats count; every second one since their last rank raises it.</summary>
+    private void Strike(CustomerRecord r, int day, string why)
+    {
+        r.Strikes++;
+        if (r.Strikes >= 2) RankUp(r, day, "two strikes, the last " + why);
     }
 
     /// <summary>What refusing or ignoring them does, by their vendetta.</summary>

@@ -136,7 +136,7 @@ public sealed partial class OppsEngine
         float heat = State.Stats.Kills * 5f + State.Stats.Returns * 3f;
         foreach (CustomerRecord r in State.Records)
         {
-            if (OnBooks(r) && r.Status != OppStatus.Turned) heat += r.Rank * 4f;
+            if (OnBooks(r)) heat += r.Rank * 4f;
             heat += r.Scars.Count * 3f;
             if (!string.IsNullOrEmpty(r.PactWith)) heat += 3f;
         }
@@ -495,6 +495,7 @@ public sealed partial class OppsEngine
         if (r.Rank <= 0 || r.Rank >= Balance.MaxRank) return;
         r.Rank++;
         r.Robberies = 0;
+        r.Strikes = 0;
         string title = r.IsPolice ? Archetypes.PoliceRankTitle(r.Rank) : Archetypes.RankTitle(r.Rank);
         Remember(r, day, "Moved up to Rank " + Text.Roman(r.Rank) + ": " + why + ".");
         Emit(EngineEventKind.Escalated, r.DisplayName + " escalated to Rank " + Text.Roman(r.Rank) + " " + title + ".", why, true);
