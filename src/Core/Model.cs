@@ -103,7 +103,6 @@ public sealed class CustomerRecord
     public int Robberies { get; set; }
     /// <summary>Refusals, ignored deadlines and failed threats since their last rank; two raise it.</summary>
     public int Strikes { get; set; }
-    public int LastRobbedDay { get; set; } = -1;
     public string PactWith { get; set; } = "";
     /// <summary>Extra tribute share added by the Interest vendetta, as a fraction.</summary>
     public float TributeBump { get; set; }

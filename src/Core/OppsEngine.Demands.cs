@@ -457,7 +457,6 @@ public sealed partial class OppsEngine
         Pay(result, taken);
         State.Stats.Robberies++;
         State.Stats.CashTaken += taken;
-        r.LastRobbedDay = day;
         bool paidOff = r.Status == OppStatus.Pacified || (r.Status == OppStatus.Cowed && r.TimesSettled > 0);
         bool turned = r.Status == OppStatus.Turned;
         float share = carried > 0f ? Math.Min(1f, taken / carried) : 0f;
