@@ -3,7 +3,7 @@
 // runs frames (StandIn.Step, OnUpdate, OnGUI) at about 30 per second of wall-clock time while it reads commands,
 // one per line, from standard input (so a script can be piped in). `--fast` runs simulated time instead: frames then
 // only advance during `wait`. Every command is echoed as "> command"; host output starts with "[host]".
-// Commands: save <slot> [created=<ticks>] | menu | day <n> | cash <amount> |
+// Commands: save <slot> [created=<ticks>] | menu | day <n> | cash [<amount>] |
 //   customer <id> <name...> [rel=0-5] [standards=0-4] [spend=min-max] [orders=min-max] [at=x,z] [cash=n] |
 //   officer <id> <name...> [at=x,z] | player at=x,z | set <entry> <value> | wait <seconds> | phone [close] |
 //   tap <label> | key <KeyCode> | screen | deal <id> [quality=0-4] [units=given/asked] [payment=n] | cancel <id> |
@@ -127,6 +127,7 @@ namespace Schedule1Opps.Host
         /// <summary>One frame: the engine clock and the game's per-frame work, then the mod's update and GUI.</summary>
         public void Frame(float dt)
         {
+            PollLobby();
             StandIn.Step(dt);
             Mod.OnUpdate();
             Mod.OnGUI();
@@ -204,7 +205,8 @@ namespace Schedule1Opps.Host
                 case "menu": ToMenu(); break;
                 case "day": TimeManager.Instance.ElapsedDays = (int)Number(Arg(args, 0, "day")); break;
                 case "cash":
-                    MoneyManager.Instance.ChangeCashBalance(Number(Arg(args, 0, "amount")) - MoneyManager.Instance.cashBalance);
+                    if (args.Count > 0) MoneyManager.Instance.ChangeCashBalance(Number(args[0]) - MoneyManager.Instance.cashBalance);
+                    Say("cash " + MoneyManager.Instance.cashBalance.ToString("0.##", CultureInfo.InvariantCulture));
                     break;
                 case "customer": AddCustomer(args, options); break;
                 case "officer": AddOfficer(args, options); break;
@@ -246,7 +248,7 @@ namespace Schedule1Opps.Host
                     Player.CrimeData.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.Arresting);
                     break;
                 case "contraband": Player.HasContraband = Arg(args, 0, "on|off").Equals("on", StringComparison.OrdinalIgnoreCase); break;
-                case "lobby": Say("lobby: not yet (no lobby transport in this host)"); break;
+                case "lobby": JoinLobby(Arg(args, 0, "host|join"), Arg(args, 1, "folder")); break;
                 case "quit": QuitRequested = true; break;
                 default: Say("unknown command: " + command); break;
             }
@@ -447,6 +449,50 @@ namespace Schedule1Opps.Host
             }
             Say("gui:");
             foreach (var drawn in GUI.Drawn) _out.WriteLine("  " + drawn);
+        }
+
+        // ── Lobby ───────────────────────────────────────────────────────
+
+        private string _lobbyFolder;
+        private int _sent;
+        private readonly HashSet<string> _received = new HashSet<string>();
+
+        /// <summary>
+        /// The lobby between hosts on this machine: each member leaves a .member file in the shared folder, each lobby
+        /// message is a .msg file there, and every frame the messages of the other members are handed to the lobby
+        /// service in the order they were written.
+        /// </summary>
+        private void JoinLobby(string role, string folder)
+        {
+            bool host = role.Equals("host", StringComparison.OrdinalIgnoreCase);
+            if (!host && !role.Equals("join", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("say host or join");
+            _lobbyFolder = Path.GetFullPath(folder);
+            Directory.CreateDirectory(_lobbyFolder);
+            if (!host) Player.PlayerCode = "7656119" + Environment.ProcessId.ToString("D10") + _lobbyFolder.Length;
+            File.WriteAllText(Path.Combine(_lobbyFolder, Player.PlayerCode + ".member"), Player.PlayerName);
+            foreach (var old in Directory.GetFiles(_lobbyFolder, "*.msg")) _received.Add(old);
+            var lobby = Lobby.Instance;
+            lobby.IsInLobby = true;
+            lobby.IsHost = host;
+            lobby.LobbyID = (ulong)_lobbyFolder.GetHashCode() & 0xFFFFFFFF;
+            lobby.MessageSent += message =>
+            {
+                string name = Path.Combine(_lobbyFolder, DateTime.UtcNow.Ticks.ToString("D19") + "-" + (_sent++).ToString("D6") + "-" + Player.PlayerCode);
+                File.WriteAllText(name + ".tmp", message);
+                File.Move(name + ".tmp", name + ".msg");
+            };
+            Say("in lobby " + _lobbyFolder + " as " + (host ? "host" : "client"));
+        }
+
+        private void PollLobby()
+        {
+            if (_lobbyFolder == null) return;
+            Lobby.Instance.PlayerCount = Directory.GetFiles(_lobbyFolder, "*.member").Length;
+            foreach (var file in Directory.GetFiles(_lobbyFolder, "*.msg").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                if (!_received.Add(file) || file.EndsWith("-" + Player.PlayerCode + ".msg", StringComparison.Ordinal)) continue;
+                Lobby.Instance._lobbyService.Receive(File.ReadAllText(file));
+            }
         }
 
         // ── Parsing ─────────────────────────────────────────────────────
