@@ -6,7 +6,7 @@
 // Commands: save <slot> [created=<ticks>] | menu | day <n> | cash [<amount>] |
 //   customer <id> <name...> [rel=0-5] [standards=0-4] [spend=min-max] [orders=min-max] [at=x,z] [cash=n] |
 //   officer <id> <name...> [at=x,z] | player at=x,z | set <entry> <value> | wait <seconds> | phone [close] |
-//   tap <label> | key <KeyCode> | screen | deal <id> [quality=0-4] [units=given/asked] [payment=n] | cancel <id> |
+//   tap <label> | key <KeyCode> | click <x>,<y> | screen | deal <id> [quality=0-4] [units=given/asked] [payment=n] | cancel <id> |
 //   relation <id> <0-5> | kill|knockout|revive|attack <id> | equip <item id> [ammo=n] | unequip | aim <id>|none |
 //   weapon <id> <name...> ranged|melee [price=n] | arrest <officer id> | contraband on|off | lobby ... | quit
 using System;
@@ -229,6 +229,12 @@ namespace Schedule1Opps.Host
                     Frame(FrameSeconds);
                     break;
                 case "screen": PrintScreen(); break;
+                case "click":
+                    var point = Arg(args, 0, "x,y").Split(',');
+                    Input.mousePosition = new Vector3(Number(point[0]), Number(point[1]), 0f);
+                    Input.Press(KeyCode.Mouse0);
+                    Frame(FrameSeconds);
+                    break;
                 case "deal": Deal(Arg(args, 0, "customer id"), options); break;
                 case "cancel": Cancel(Arg(args, 0, "customer id")); break;
                 case "relation": Npc(Arg(args, 0, "id")).RelationData.SetRelationship(Number(Arg(args, 1, "value"))); break;

@@ -246,6 +246,12 @@ namespace Il2CppScheduleOne.UI.Phone
             home.canvas = canvas;
             home.timeText = time;
 
+            // The phone's own button, under the screen on the overlay layer.
+            var hardButton = new GameObject("Button");
+            hardButton.transform.SetParent(phone.transform, false);
+            hardButton.layer = LayerMask.NameToLayer("Overlay");
+            hardButton.AddComponent<Collider>().ScreenArea = new Rect(930f, 40f, 60f, 60f);
+
             var appsObject = UiObject("AppsCanvas", phone.transform);
             appsObject.AddComponent<Canvas>();
             var apps = appsObject.AddComponent<AppsCanvas>();

@@ -105,14 +105,24 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        /// <summary>Stand-in only: the screen area (x, y, width, height in pixels) a screen-point ray hits it in.</summary>
+        public Rect ScreenArea { get; set; }
     }
 
-    /// <summary>There is no geometry to hit: Raycast always reports a miss.</summary>
+    /// <summary>There is no geometry: a ray from a screen point hits the first active collider on a masked layer whose screen area holds the point.</summary>
     public static class Physics
     {
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default;
+            foreach (var collider in Object.FindObjectsOfType<Collider>())
+            {
+                var area = collider.ScreenArea;
+                if ((layerMask & (1 << collider.gameObject.layer)) == 0) continue;
+                if (ray.origin.x < area.x || ray.origin.x > area.x + area.width || ray.origin.y < area.y || ray.origin.y > area.y + area.height) continue;
+                hitInfo = new RaycastHit { collider = collider };
+                return true;
+            }
             return false;
         }
     }

@@ -26,6 +26,8 @@ public class PhoneTests
         string back = game.Run("tap BACK", "screen");
         Assert.DoesNotContain("THE LEDGER", back);
         Assert.True(back.IndexOf("[OPPS]") < back.IndexOf("[Messages]"), back);
+        Assert.Contains("THE LEDGER", game.Run("tap OPPS", "wait 0.5", "screen"));
+        Assert.DoesNotContain("THE LEDGER", game.Run("click 960,70", "wait 0.5", "screen")); // the phone's own button
 
         Assert.DoesNotContain("[OPPS]", game.Run("set Enabled false", "wait 1", "screen"));
     }
