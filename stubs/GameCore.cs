@@ -1,4 +1,4 @@
-// Stand-in for the game's (Schedule I, Il2Cpp-wrapped) core services, not the real game: singletons
+// Stand-in for the game's (Il2Cpp-wrapped) core services, not the real game: singletons
 // (Il2CppScheduleOne.DevUtilities), GameInput with exit listeners, the item Registry, save/load state
 // (Il2CppScheduleOne.Persistence), TimeManager, MoneyManager, the Lobby and the police (Il2CppScheduleOne.Law).
 // Small working bodies only; members the host uses to build the world are marked "stand-in only".

@@ -1,4 +1,4 @@
-// Stand-in for the game's (Schedule I, Il2Cpp-wrapped) items, products, equipment, contracts and customers, not the
+// Stand-in for the game's (Il2Cpp-wrapped) items, products, equipment, contracts and customers, not the
 // real game: Il2CppScheduleOne.ItemFramework, .Product, .Equipping(.Framework), .Core.Equipping.Framework,
 // .AvatarFramework.Equipping, .Combat, .Quests and .Economy. Small working bodies only.
 using System;

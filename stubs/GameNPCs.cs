@@ -1,4 +1,4 @@
-// Stand-in for the game's (Schedule I, Il2Cpp-wrapped) characters, not the real game: NPCs and their parts
+// Stand-in for the game's (Il2Cpp-wrapped) characters, not the real game: NPCs and their parts
 // (Il2CppScheduleOne.NPCs, .NPCs.Relation, .NPCs.Behaviour), police officers (Il2CppScheduleOne.Police) and players
 // (Il2CppScheduleOne.PlayerScripts). NPCs walk in a flat open world each frame (StandIn.Frame); an arrest fills the
 // player's arrest progress while the arresting officer is close. Members marked "stand-in only" build the world.

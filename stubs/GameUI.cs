@@ -1,4 +1,4 @@
-// Stand-in for the game's (Schedule I, Il2Cpp-wrapped) UI, not the real game: menus and notifications
+// Stand-in for the game's (Il2Cpp-wrapped) UI, not the real game: menus and notifications
 // (Il2CppScheduleOne.UI), the phone with its home screen and apps canvas (Il2CppScheduleOne.UI.Phone), the contract
 // handover screen (Il2CppScheduleOne.UI.Handover) and the clipboard (Il2CppScheduleOne.UI.Management). Toasts are
 // printed as "[toast] title | subtitle". Phone.Build (stand-in only) creates the phone's object hierarchy.
