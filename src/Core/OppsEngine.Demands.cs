@@ -103,10 +103,12 @@ public sealed partial class OppsEngine
 
     // ── Visits ──────────────────────────────────────────────────────
 
+    /// <summary>Visit chances the record has used up today (PostponeVisit).</summary>
+    private static int UsedToday(CustomerRecord r, int day) { return r.VisitDeferralDay == day ? r.VisitDeferral : 0; }
+
     private bool Due(CustomerRecord r, int day)
     {
-        int used = r.VisitDeferralDay == day ? r.VisitDeferral : 0;
-        return r.Rank > 0 && r.Status == OppStatus.Active && r.NextMoveDay <= day && used < 3;
+        return r.Rank > 0 && r.Status == OppStatus.Active && r.NextMoveDay <= day && UsedToday(r, day) < 3;
     }
 
     private CustomerRecord? NextDue(int day, bool police)
@@ -115,9 +117,8 @@ public sealed partial class OppsEngine
         foreach (CustomerRecord r in State.Records)
         {
             if (r.IsPolice != police || !Due(r, day)) continue;
-            int used = r.VisitDeferralDay == day ? r.VisitDeferral : 0;
-            int bestUsed = best != null && best.VisitDeferralDay == day ? best.VisitDeferral : 0;
-            if (best == null || used < bestUsed || (used == bestUsed && r.NextMoveDay < best.NextMoveDay)) best = r;
+            if (best == null || UsedToday(r, day) < UsedToday(best, day)
+                || (UsedToday(r, day) == UsedToday(best, day) && r.NextMoveDay < best.NextMoveDay)) best = r;
         }
         return best;
     }
@@ -136,8 +137,8 @@ public sealed partial class OppsEngine
     {
         CustomerRecord? r = State.Find(id);
         if (r == null) return;
-        if (r.VisitDeferralDay != day) { r.VisitDeferralDay = day; r.VisitDeferral = 0; }
-        r.VisitDeferral += Math.Max(1, n);
+        r.VisitDeferral = UsedToday(r, day) + Math.Max(1, n);
+        r.VisitDeferralDay = day;
         if (r.VisitDeferral >= 3) r.NextMoveDay = Math.Max(r.NextMoveDay, day + 1);
         Dirty = true;
     }
@@ -358,12 +359,18 @@ public sealed partial class OppsEngine
         }
     }
 
+    /// <summary>The living, uncut customer opp a gift or a cut-loose can reach, or null.</summary>
+    private CustomerRecord? CustomerOpp(string id)
+    {
+        CustomerRecord? r = State.Find(id);
+        return r == null || r.IsPolice || r.Rank <= 0 || r.Status == OppStatus.Dead || r.Status == OppStatus.Turned ? null : r;
+    }
+
     /// <summary>A gift takes its amount from the player's cash, eases the grudge and pacifies them for a share of their interval.</summary>
     public ResolutionResult SendGift(string id, float amount, int day, float cash)
     {
-        CustomerRecord? r = State.Find(id);
-        if (r == null || r.IsPolice || r.Rank <= 0 || r.Status == OppStatus.Dead || r.Status == OppStatus.Turned)
-            return Rejected("No gift", "They are not someone you can buy off.");
+        CustomerRecord? r = CustomerOpp(id);
+        if (r == null) return Rejected("No gift", "They are not someone you can buy off.");
         if (amount <= 0f) return Rejected("No gift", "A gift has to be worth something.");
         if (cash < amount) return Rejected("Not enough cash", "You carry " + Text.Money(cash) + ".");
         float ratio = amount / Math.Max(1f, TributeFor(r));
@@ -376,7 +383,7 @@ public sealed partial class OppsEngine
         r.Status = OppStatus.Pacified;
         r.PacifiedUntilDay = day + Math.Max(1, (int)Math.Round(Interval(r) * ratio));
         r.NextMoveDay = Math.Max(r.NextMoveDay, r.PacifiedUntilDay);
-        if (State.Pending != null && State.Pending.RecordId == r.Id) State.Pending = null;
+        DropDemand(r);
         Touch(result, r, EffectKind.RecoveryRelation, Math.Min(0.2f, 0.1f * ratio));
         Remember(r, day, "Got a gift of " + Text.Money(amount) + ".");
         AddLog(day, result.LogLine);
@@ -387,15 +394,14 @@ public sealed partial class OppsEngine
     /// <summary>Cut loose: a contact now, not a threat; a pact partner hardens and a queued watcher takes the slot.</summary>
     public ResolutionResult CutLoose(string id, int day)
     {
-        CustomerRecord? r = State.Find(id);
-        if (r == null || r.IsPolice || r.Rank <= 0 || r.Status == OppStatus.Dead || r.Status == OppStatus.Turned)
-            return Rejected("Cannot cut loose", "They are not an opp you can cut loose.");
+        CustomerRecord? r = CustomerOpp(id);
+        if (r == null) return Rejected("Cannot cut loose", "They are not an opp you can cut loose.");
         var result = Accepted("Cut loose", r.Name + " is a contact now. They still buy; they stopped keeping count.", r.Name + " was cut loose.");
         r.Status = OppStatus.Turned;
         r.Grudges.Clear();
         AddHeat(HeatCutLoose);
         BreakPact(r, day, true);
-        if (State.Pending != null && State.Pending.RecordId == r.Id) State.Pending = null;
+        DropDemand(r);
         Touch(result, r, EffectKind.RecoveryRelation, 0.1f);
         Remember(r, day, "Cut loose.");
         Emit(EngineEventKind.CutLoose, r.Name + " was cut loose.", "", true);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Schedule1Opps.Core;
 
@@ -39,12 +38,14 @@ public sealed partial class OppsEngine
         return new OppsEngine(state, balance, modVersion) { Dirty = true };
     }
 
-    /// <summary>Builds the engine around a loaded state, appending what it had to fix to warnings.</summary>
+    /// <summary>
+    /// Builds the engine around a state from SaveCodec.Decode (which already filled in missing
+    /// lists), appending what it had to fix to warnings.
+    /// </summary>
     public static OppsEngine Import(GameState state, BalanceConfig balance, string modVersion, List<string> warnings)
     {
         if (state == null) throw new ArgumentNullException(nameof(state));
-        var engine = new OppsEngine(SaveCodec.Decode(SaveCodec.Encode(state, false), out List<string> fixes), balance, modVersion);
-        if (warnings != null) warnings.AddRange(fixes);
+        var engine = new OppsEngine(state, balance, modVersion);
         Encounter? pending = engine.State.Pending;
         if (pending != null && engine.State.Find(pending.RecordId) == null)
         {
@@ -119,11 +120,7 @@ public sealed partial class OppsEngine
     /// <summary>Customers holding an opp slot: alive or dead, but not turned or dissolved.</summary>
     private int ActiveCustomerOpps()
     {
-        int n = 0;
-        foreach (CustomerRecord r in State.Records)
-            if (!r.IsPolice && r.Rank > 0 && (r.Status == OppStatus.Active || r.Status == OppStatus.Cowed
-                || r.Status == OppStatus.Pacified || r.Status == OppStatus.Dead)) n++;
-        return n;
+        return State.Records.FindAll(r => !r.IsPolice && r.Rank > 0 && r.Status != OppStatus.Turned && OnBooks(r)).Count;
     }
 
     // ── Heat ────────────────────────────────────────────────────────
@@ -220,7 +217,8 @@ public sealed partial class OppsEngine
     {
         var list = new List<string>();
         if (r.Profile.WeeklySpend > 0f) list.Add("weekly spend +" + Text.Money(r.Profile.WeeklySpend * Balance.TributeSpendShare));
-        if (HeatShare(r) >= 0.5f) list.Add("heat +" + Text.Money(HeatShare(r)));
+        float heat = HeatShare(r);
+        if (heat >= 0.5f) list.Add("heat +" + Text.Money(heat));
         list.Add("personality " + Mechanics.Multiplier(Archetypes.TributeMultiplier(r.Archetype)));
         if (Math.Abs(Balance.DifficultyScale - 1f) > 0.001f) list.Add("difficulty " + Mechanics.Multiplier(Balance.DifficultyScale));
         if (!string.IsNullOrEmpty(r.PactWith)) list.Add("pact " + Mechanics.Multiplier(Balance.PactTributeMultiplier));
@@ -303,7 +301,6 @@ public sealed partial class OppsEngine
         r.IsPolice = r.IsPolice || profile.IsPolice;
         if (!string.IsNullOrEmpty(profile.Name)) r.Name = profile.Name;
         if (r.Rank == 0) r.Archetype = Archetypes.Derive(profile);
-        if (!known) r.LastKnownRelationship = profile.Relationship;
         if (Math.Abs(r.LastKnownRelationship - profile.Relationship) > 0.0001f) Dirty = true;
         r.LastKnownRelationship = profile.Relationship;
         if (!handover && !r.IsPolice && drop >= 0.05f && r.Status != OppStatus.Dead)
@@ -424,7 +421,7 @@ public sealed partial class OppsEngine
             BreakPact(r, day, false);
             r.Rank = 0;
             r.Status = OppStatus.Collapsed;
-            if (State.Pending != null && State.Pending.RecordId == r.Id) State.Pending = null;
+            DropDemand(r);
             Emit(EngineEventKind.Dissolved, r.DisplayName + " let it go.", "", true);
             AddLog(day, r.DisplayName + " let it go; off the books.");
             PromoteQueued(day);
@@ -464,7 +461,7 @@ public sealed partial class OppsEngine
         r.Robberies = 0;
         if (!r.IsPolice) r.Archetype = Archetypes.Derive(r.Profile);
         r.NextMoveDay = day + Interval(r);
-        string title = r.IsPolice ? Archetypes.PoliceRankTitle(r.Rank) : Archetypes.RankTitle(r.Rank);
+        string title = Title(r);
         Remember(r, day, "Decided you are a problem.");
         if (r.IsPolice)
         {
@@ -490,13 +487,18 @@ public sealed partial class OppsEngine
         }
     }
 
+    private static string Title(CustomerRecord r)
+    {
+        return r.IsPolice ? Archetypes.PoliceRankTitle(r.Rank) : Archetypes.RankTitle(r.Rank);
+    }
+
     private void RankUp(CustomerRecord r, int day, string why)
     {
         if (r.Rank <= 0 || r.Rank >= Balance.MaxRank) return;
         r.Rank++;
         r.Robberies = 0;
         r.Strikes = 0;
-        string title = r.IsPolice ? Archetypes.PoliceRankTitle(r.Rank) : Archetypes.RankTitle(r.Rank);
+        string title = Title(r);
         Remember(r, day, "Moved up to Rank " + Text.Roman(r.Rank) + ": " + why + ".");
         Emit(EngineEventKind.Escalated, r.DisplayName + " escalated to Rank " + Text.Roman(r.Rank) + " " + title + ".", why, true);
         AddLog(day, r.DisplayName + " escalated to Rank " + Text.Roman(r.Rank) + " (" + why + ").");
@@ -557,7 +559,7 @@ public sealed partial class OppsEngine
             if (r.Rank > 0 && r.Status != OppStatus.Dead && r.Status != OppStatus.Turned && GrudgeScore(r) < Balance.OppThreshold)
             {
                 BreakPact(r, day, false);
-                if (State.Pending != null && State.Pending.RecordId == r.Id) State.Pending = null;
+                DropDemand(r);
                 r.Rank = 0;
                 r.Status = OppStatus.Watching;
                 restoredWatching++;
@@ -569,6 +571,12 @@ public sealed partial class OppsEngine
     }
 
     // ── Bookkeeping ─────────────────────────────────────────────────
+
+    /// <summary>Takes the record's demand off the table, if it is the one there.</summary>
+    private void DropDemand(CustomerRecord r)
+    {
+        if (State.Pending != null && State.Pending.RecordId == r.Id) State.Pending = null;
+    }
 
     private void Emit(EngineEventKind kind, string text, string subText, bool toast)
     {
@@ -587,6 +595,4 @@ public sealed partial class OppsEngine
         r.Memory.Add(new LogEntry { Day = day, Text = text });
         if (r.Memory.Count > MaxMemory) r.Memory.RemoveRange(0, r.Memory.Count - MaxMemory);
     }
-
-    private static string Num(float v) { return v.ToString("0.##", CultureInfo.InvariantCulture); }
 }

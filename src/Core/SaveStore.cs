@@ -78,8 +78,9 @@ public sealed class SaveStore
         {
             if (File.Exists(path))
             {
-                string target = path + ".old-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                for (int n = 2; File.Exists(target); n++) target = path + ".old-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + n;
+                string stamped = path + ".old-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+                string target = stamped;
+                for (int n = 2; File.Exists(target); n++) target = stamped + "-" + n;
                 File.Move(path, target);
                 LastPath = target;
             }
