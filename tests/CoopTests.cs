@@ -61,8 +61,8 @@ public class CoopTests
         Lobby.Instance._lobbyService.Receive(LedgerSyncProtocol.Action("a2", "deal", "c2;1;1;0;2;2;150;0;;3"));
         game.Run("wait 1");
         Assert.Equal(900f, MoneyManager.Instance.cashBalance, 1);
-        Assert.Equal(OppStatus.Pacified, OppsMod.Instance.Engine.State.Find("c1").Status);
-        Assert.Equal(GrudgeKind.StoodUp, OppsMod.Instance.Engine.State.Find("c2").DominantGrudge().Kind);
+        Assert.Equal(OppStatus.Pacified, Game.Engine.State.Find("c1").Status);
+        Assert.Equal(GrudgeKind.StoodUp, Game.Engine.State.Find("c2").DominantGrudge().Kind);
         Assert.Contains(sent, m => LedgerSyncProtocol.TryParsePush(m, out _));
     }
 }

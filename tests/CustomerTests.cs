@@ -12,7 +12,7 @@ namespace Schedule1Opps.Tests;
 /// <summary>Customers keeping count and becoming opps, through the deal hook and the sensors.</summary>
 public class CustomerTests
 {
-    private static CustomerRecord Record(string id) { return OppsMod.Instance.Engine.State.Find(id); }
+    private static CustomerRecord Record(string id) { return Game.Engine.State.Find(id); }
 
     [Fact]
     public void Bad_deals_put_a_customer_on_watch_then_make_an_opp_and_a_clean_deal_cools_them()
@@ -36,9 +36,9 @@ public class CustomerTests
         Assert.Contains("WHAT THEY REMEMBER", card);
         Assert.Contains("1 opps born", card);
 
-        float score = OppsMod.Instance.Engine.GrudgeScore(Record("c1"));
+        float score = Game.Engine.GrudgeScore(Record("c1"));
         game.Run("phone close", "deal c1", "wait 2.5");
-        Assert.True(OppsMod.Instance.Engine.GrudgeScore(Record("c1")) < score);
+        Assert.True(Game.Engine.GrudgeScore(Record("c1")) < score);
     }
 
     [Fact]
@@ -74,8 +74,7 @@ public class CustomerTests
     {
         using var game = new Game();
         game.Run("save slot_1", "day 3", "customer c1 Kyle Cooley rel=4", "customer c2 Jess Ray rel=4", "wait 2");
-        Customer customer = null;
-        foreach (Customer c in Customer.UnlockedCustomers) if (c.NPC.ID == "c1") customer = c;
+        Customer customer = Game.Npc("c1").GetComponent<Customer>();
         var contract = new GameObject("Contract").AddComponent<Contract>();
         contract.ProductList.entries.Add(new ProductList.Entry { ProductID = "ogkush", Quantity = 2 });
         var items = new Il2CppSystem.Collections.Generic.List<ItemInstance>();

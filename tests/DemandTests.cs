@@ -8,14 +8,12 @@ namespace Schedule1Opps.Tests;
 /// <summary>Days passing, opps demanding and the player answering, with personal visits off.</summary>
 public class DemandTests
 {
-    private static OppsEngine Engine { get { return OppsMod.Instance.Engine; } }
-
     private static Game OppOnTheBooks()
     {
         var game = new Game();
         game.Run("set PersonalDemands false", "save slot_1", "day 3", "cash 1000", "customer c1 Kyle Cooley rel=2",
             "customer c2 Jess Ray rel=2", "wait 2", "deal c1 units=0/2", "wait 1");
-        Engine.State.Find("c1").Vendetta = VendettaKind.Interest;
+        Game.Engine.State.Find("c1").Vendetta = VendettaKind.Interest;
         return game;
     }
 
@@ -23,38 +21,38 @@ public class DemandTests
     public void A_due_demand_opens_and_paying_it_takes_the_tribute_from_the_game()
     {
         using var game = OppOnTheBooks();
-        var kyle = Engine.State.Find("c1");
+        var kyle = Game.Engine.State.Find("c1");
         string demand = game.Run("day " + kyle.NextMoveDay, "wait 2", "screen");
         Assert.Contains("[toast] They came to collect", demand);
         Assert.Contains("A DEMAND", demand);
         Assert.Contains("[Refuse]", demand);
         Assert.Contains("Deadline: Day " + (kyle.NextMoveDay + 2), demand);
-        float tribute = Engine.PendingEncounter.Options[0].Cost;
+        float tribute = Game.Engine.PendingEncounter.Options[0].Cost;
         float relationship = kyle.Profile.Relationship;
 
         string result = game.Run("tap Pay", "wait 2", "screen");
         Assert.Contains("RESULT", result);
         Assert.Equal(1000f - tribute, MoneyManager.Instance.cashBalance, 1);
-        Assert.True(Engine.State.Find("c1").Profile.Relationship > relationship);
-        Assert.Equal(1, Engine.State.Stats.EncountersResolved);
+        Assert.True(Game.Engine.State.Find("c1").Profile.Relationship > relationship);
+        Assert.Equal(1, Game.Engine.State.Stats.EncountersResolved);
     }
 
     [Fact]
     public void A_refusal_adds_three_heat_and_a_missed_deadline_five_with_an_expired_line()
     {
         using var game = OppOnTheBooks();
-        var kyle = Engine.State.Find("c1");
+        var kyle = Game.Engine.State.Find("c1");
         game.Run("day " + kyle.NextMoveDay, "wait 2");
-        float heat = Engine.Notoriety;
+        float heat = Game.Engine.Notoriety;
         game.Run("tap Refuse", "wait 1", "tap CONTINUE");
-        Assert.Equal(heat + 3f, Engine.Notoriety, 2);
+        Assert.Equal(heat + 3f, Game.Engine.Notoriety, 2);
 
-        heat = Engine.Notoriety;
+        heat = Game.Engine.Notoriety;
         string log = game.Run("day " + kyle.NextMoveDay, "wait 1");
-        int deadline = Engine.PendingEncounter.ExpiresDay;
+        int deadline = Game.Engine.PendingEncounter.ExpiresDay;
         log = game.Run("day " + (deadline + 1), "wait 1");
         Assert.Contains("[expired] Kyle Cooley's demand ran past Day " + deadline, log);
-        Assert.Equal(heat + 5f + 4f, Engine.Notoriety, 2); // the second strike also raises the rank: 4 more
+        Assert.Equal(heat + 5f + 4f, Game.Engine.Notoriety, 2); // the second strike also raises the rank: 4 more
     }
 
     [Fact]
@@ -62,19 +60,19 @@ public class DemandTests
     {
         using var game = OppOnTheBooks();
         game.Run("deal c2 units=0/2", "wait 1", "phone", "wait 1", "tap OPPS", "wait 0.5", "tap OPPS 2");
-        float tribute = Engine.TributeFor(Engine.State.Find("c1"));
+        float tribute = Game.Engine.TributeFor(Game.Engine.State.Find("c1"));
         float half = (float)System.Math.Round(System.Math.Max(50f, tribute * 0.5f) / 5f) * 5f;
         game.Run("tap Gift " + Text.Money(half), "wait 0.5", "tap CONTINUE", "tap OPPS 2");
         Assert.Equal(1000f - half, MoneyManager.Instance.cashBalance, 1);
-        var pacified = Engine.State.Find("c1").Status == OppStatus.Pacified ? "c1" : "c2";
-        Assert.Equal(OppStatus.Pacified, Engine.State.Find(pacified).Status);
+        var pacified = Game.Engine.State.Find("c1").Status == OppStatus.Pacified ? "c1" : "c2";
+        Assert.Equal(OppStatus.Pacified, Game.Engine.State.Find(pacified).Status);
 
         string other = pacified == "c1" ? "c2" : "c1";
-        float heat = Engine.Notoriety;
+        float heat = Game.Engine.Notoriety;
         game.Run("tap CUT LOOSE");
-        Assert.Equal(OppStatus.Active, Engine.State.Find(other).Status);
+        Assert.Equal(OppStatus.Active, Game.Engine.State.Find(other).Status);
         game.Run("tap CONFIRM CUT LOOSE");
-        Assert.Equal(OppStatus.Turned, Engine.State.Find(other).Status);
-        Assert.Equal(heat - 3f, Engine.Notoriety, 2);
+        Assert.Equal(OppStatus.Turned, Game.Engine.State.Find(other).Status);
+        Assert.Equal(heat - 3f, Game.Engine.Notoriety, 2);
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using Il2CppScheduleOne.Economy;
+using Il2CppScheduleOne.NPCs;
 using MelonLoader;
+using Schedule1Opps.Core;
 using Schedule1Opps.Host;
 
 namespace Schedule1Opps.Tests;
@@ -27,6 +30,16 @@ internal sealed class Game : IDisposable
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         Console.SetOut(_out);
         Host = new HostSession(_out);
+    }
+
+    /// <summary>The running mod's engine.</summary>
+    public static OppsEngine Engine { get { return OppsMod.Instance.Engine; } }
+
+    /// <summary>The unlocked customer's NPC with that id, or null.</summary>
+    public static NPC Npc(string id)
+    {
+        foreach (Customer c in Customer.UnlockedCustomers) if (c.NPC.ID == id) return c.NPC;
+        return null;
     }
 
     public string Ledgers { get { return Path.Combine(Folder, "UserData", "Schedule1Opps"); } }

@@ -9,8 +9,6 @@ namespace Schedule1Opps.Tests;
 /// <summary>The police: aftermath, bribes at the cuffs and visits.</summary>
 public class PoliceTests
 {
-    private static OppsEngine Engine { get { return OppsMod.Instance.Engine; } }
-
     [Fact]
     public void Two_knockouts_make_an_officer_an_opp_and_a_killing_brings_a_police_call()
     {
@@ -21,7 +19,7 @@ public class PoliceTests
         Assert.Contains("[police] called on Player for DeadlyAssault", call);
 
         game.Run("attack o1", "knockout o1", "revive o1", "wait 1");
-        Assert.Equal(0, Engine.State.Find("o1").Rank);
+        Assert.Equal(0, Game.Engine.State.Find("o1").Rank);
         string log = game.Run("attack o1", "knockout o1", "revive o1", "wait 1");
         Assert.Contains("[toast] They noticed | Officer Bailey has it in for you.", log);
         Assert.Contains("THE BADGE", game.Run("phone", "wait 1", "tap OPPS", "wait 0.5", "tap OPPS 2", "screen"));
@@ -40,7 +38,7 @@ public class PoliceTests
         Assert.Equal(2000f - float.Parse(price.Groups[1].Value), MoneyManager.Instance.cashBalance, 1);
         Assert.Equal(PlayerCrimeData.EPursuitLevel.None, Player.Local.CrimeData.CurrentPursuitLevel);
         Assert.False(Player.Local.IsArrested);
-        Assert.Equal(1, Engine.State.Stats.BribesPaid);
+        Assert.Equal(1, Game.Engine.State.Stats.BribesPaid);
 
         Assert.Contains("REYES WANTS", game.Run("arrest o1", "wait 4", "screen"));
         Assert.Contains("[arrest] Player was arrested", game.Run("key N", "wait 6"));
@@ -53,7 +51,7 @@ public class PoliceTests
         game.Run("set PolicePressure 0", "set BribeChance 0", "save slot_1", "day 3", "cash 2000", "player at=0,0",
             "officer o1 Bailey at=15,0", "wait 2", "attack o1", "knockout o1", "revive o1", "attack o1", "knockout o1", "revive o1",
             "wait 1", "contraband on");
-        string log = game.Run("day " + Engine.State.Find("o1").NextMoveDay, "wait 30");
+        string log = game.Run("day " + Game.Engine.State.Find("o1").NextMoveDay, "wait 30");
         Assert.Contains("[say] Bailey: I need a word. Empty your pockets.", log);
         Assert.Contains("[search] Bailey is searching you", log);
         Assert.Contains("Bailey offered to look away", log);

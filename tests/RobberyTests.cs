@@ -1,6 +1,4 @@
-using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Money;
-using Il2CppScheduleOne.NPCs;
 using Schedule1Opps.Core;
 using Xunit;
 
@@ -9,14 +7,6 @@ namespace Schedule1Opps.Tests;
 /// <summary>Robbery at gunpoint, through Robbery.Tick as OppsMod runs it each frame.</summary>
 public class RobberyTests
 {
-    private static OppsEngine Engine { get { return OppsMod.Instance.Engine; } }
-
-    private static NPC Npc(string id)
-    {
-        foreach (Customer c in Customer.UnlockedCustomers) if (c.NPC.ID == id) return c.NPC;
-        return null;
-    }
-
     private static Game Armed()
     {
         var game = new Game();
@@ -34,12 +24,12 @@ public class RobberyTests
         Assert.Contains("HOLD IT ON KYLE COOLEY", hold);
         string log = game.Run("wait 1");
         Assert.Contains("[toast] Robbed at gunpoint | You robbed Kyle Cooley of $300.", log);
-        Assert.Equal(100f, Npc("c1").Inventory.GetCashAmount(), 1);
+        Assert.Equal(100f, Game.Npc("c1").Inventory.GetCashAmount(), 1);
         Assert.Equal(400f, MoneyManager.Instance.cashBalance, 1);
-        Assert.Equal(GrudgeKind.Robbed, Engine.State.Find("c1").DominantGrudge().Kind);
+        Assert.Equal(GrudgeKind.Robbed, Game.Engine.State.Find("c1").DominantGrudge().Kind);
 
         game.Run("aim none", "wait 0.5", "aim c1", "wait 3");
-        Assert.Equal(100f, Npc("c1").Inventory.GetCashAmount(), 1); // once per NPC per day
+        Assert.Equal(100f, Game.Npc("c1").Inventory.GetCashAmount(), 1); // once per NPC per day
     }
 
     [Fact]
@@ -49,8 +39,8 @@ public class RobberyTests
         game.Run("equip pistol ammo=0", "aim c1", "wait 3");
         game.Run("equip pistol ammo=8", "aim c2", "wait 3");
         game.Run("phone", "wait 1", "tap OPPS", "aim c1", "wait 3");
-        Assert.Equal(400f, Npc("c1").Inventory.GetCashAmount(), 1);
-        Assert.Equal(400f, Npc("c2").Inventory.GetCashAmount(), 1);
+        Assert.Equal(400f, Game.Npc("c1").Inventory.GetCashAmount(), 1);
+        Assert.Equal(400f, Game.Npc("c2").Inventory.GetCashAmount(), 1);
         Assert.Equal(100f, MoneyManager.Instance.cashBalance, 1);
     }
 
@@ -59,9 +49,9 @@ public class RobberyTests
     {
         using var game = Armed();
         game.Run("deal c1 units=0/2", "wait 1");
-        Assert.Equal(1, Engine.State.Find("c1").Rank);
+        Assert.Equal(1, Game.Engine.State.Find("c1").Rank);
         game.Run("equip pistol ammo=8", "aim c1", "wait 2", "aim none", "day 4", "wait 1", "aim c1", "wait 2");
-        Assert.Equal(2, Engine.State.Find("c1").Rank);
-        Assert.Equal(2, Engine.State.Stats.Robberies);
+        Assert.Equal(2, Game.Engine.State.Find("c1").Rank);
+        Assert.Equal(2, Game.Engine.State.Stats.Robberies);
     }
 }

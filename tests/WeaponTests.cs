@@ -1,4 +1,3 @@
-using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.NPCs;
 using Schedule1Opps.Core;
 using Xunit;
@@ -8,12 +7,6 @@ namespace Schedule1Opps.Tests;
 /// <summary>Opps carrying weapons from the game's item registry, through OppWeapons.Tick each frame.</summary>
 public class WeaponTests
 {
-    private static NPC Npc(string id)
-    {
-        foreach (Customer c in Customer.UnlockedCustomers) if (c.NPC.ID == id) return c.NPC;
-        return null;
-    }
-
     private static Game WithWeapons(bool carry)
     {
         var game = new Game();
@@ -29,14 +22,14 @@ public class WeaponTests
         using var game = WithWeapons(true);
         string log = game.Run("wait 4");
         Assert.Contains("[weapons] Kyle Cooley is carrying a Baseball Bat (rank 1).", log);
-        NPC npc = Npc("c1");
+        NPC npc = Game.Npc("c1");
         Assert.Equal("bat", npc._networkedEquipper._allEquippedItems[0].ItemInstance.Definition.ID);
         bool inInventory = false;
         foreach (var slot in npc.Inventory.ItemSlots) inInventory |= slot.ItemInstance != null && slot.ItemInstance.Definition.ID == "bat";
         Assert.True(inInventory);
         Assert.Contains("Carrying: Baseball Bat", game.Run("phone", "wait 1", "tap OPPS", "wait 0.5", "tap OPPS 1", "screen"));
 
-        OppsMod.Instance.Engine.State.Find("c1").Rank = 5;
+        Game.Engine.State.Find("c1").Rank = 5;
         Assert.Contains("is carrying a Rifle (rank 5)", game.Run("phone close", "wait 4"));
     }
 
@@ -45,6 +38,6 @@ public class WeaponTests
     {
         using var game = WithWeapons(false);
         Assert.DoesNotContain("is carrying", game.Run("wait 4"));
-        Assert.Equal("", OppsMod.Instance.Engine.State.Find("c1").WeaponId);
+        Assert.Equal("", Game.Engine.State.Find("c1").WeaponId);
     }
 }
