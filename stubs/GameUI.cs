@@ -171,7 +171,8 @@ namespace Il2CppScheduleOne.UI.Phone
     }
 
     /// <summary>
-    /// The phone. SetIsOpen shows or hides it (raising onPhoneClosed on close); RequestCloseApp raises closeApps;
+    /// The phone. SetIsOpen shows or hides it (raising onPhoneClosed on close, showing the home screen on open with
+    /// no app active); RequestCloseApp raises closeApps;
     /// an exit press (Escape) closes the open app, else puts the phone away.
     /// </summary>
     public class Phone : PlayerSingleton<Phone>
@@ -197,6 +198,12 @@ namespace Il2CppScheduleOne.UI.Phone
             IsOpen = open;
             gameObject.SetActive(open);
             if (!open) onPhoneClosed?.Invoke();
+            else if (ActiveApp == null)
+            {
+                // Taken out with no app active, the phone shows its home screen.
+                if (AppsCanvas.InstanceExists) AppsCanvas.Instance.SetIsOpen(false);
+                if (HomeScreen.InstanceExists) HomeScreen.Instance.SetIsOpen(true);
+            }
         }
 
         public void RequestCloseApp() => closeApps?.Invoke();

@@ -11,8 +11,7 @@ public class PhoneTests
     {
         using var game = new Game();
         game.Run("save slot_1", "day 3", "wait 3", "phone", "wait 1");
-        string home = game.Run("screen");
-        Assert.True(home.IndexOf("[OPPS]") < home.IndexOf("[Messages]"), home);
+        AssertHome(game.Run("screen"));
 
         string street = game.Run("tap OPPS", "wait 0.5", "screen");
         Assert.Contains("THE LEDGER", street);
@@ -25,11 +24,23 @@ public class PhoneTests
 
         string back = game.Run("tap BACK", "screen");
         Assert.DoesNotContain("THE LEDGER", back);
-        Assert.True(back.IndexOf("[OPPS]") < back.IndexOf("[Messages]"), back);
+        AssertHome(back);
         Assert.Contains("THE LEDGER", game.Run("tap OPPS", "wait 0.5", "screen"));
         Assert.DoesNotContain("THE LEDGER", game.Run("click 960,70", "wait 0.5", "screen")); // the phone's own button
 
+        // Put away with the page open (closed, F7, or a reload), the phone comes back on its home screen.
+        AssertHome(game.Run("tap OPPS", "wait 0.5", "phone close", "phone", "wait 1", "screen"));
+        AssertHome(game.Run("tap OPPS", "wait 0.5", "key F7", "wait 0.5", "phone", "wait 1", "screen"));
+        AssertHome(game.Run("tap OPPS", "wait 0.5", "menu", "save slot_1", "wait 3", "phone", "wait 1", "screen"));
+        Assert.Contains("THE LEDGER", game.Run("tap OPPS", "wait 0.5", "screen"));
+
         Assert.DoesNotContain("[OPPS]", game.Run("set Enabled false", "wait 1", "screen"));
+    }
+
+    private static void AssertHome(string screen)
+    {
+        int opps = screen.IndexOf("[OPPS]");
+        Assert.True(opps >= 0 && opps < screen.IndexOf("[Messages]"), screen);
     }
 
     [Fact]
