@@ -162,6 +162,11 @@ namespace Schedule1Opps.Host
             Mod.OnApplicationQuit();
             new HarmonyLib.Harmony("schedule1opps.host").UnpatchAll();
             foreach (var npc in _npcs.Values) UnityEngine.Object.Destroy(npc.gameObject);
+            foreach (var member in _members.Values)
+            {
+                Player.PlayerList.Remove(member);
+                UnityEngine.Object.Destroy(member.gameObject);
+            }
             UnityEngine.Object.Destroy(HomeScreen.Instance?.appIconPrefab);
             UnityEngine.Object.Destroy(Phone.gameObject);
             UnityEngine.Object.Destroy(Player.gameObject);
@@ -212,6 +217,7 @@ namespace Schedule1Opps.Host
                 case "officer": AddOfficer(args, options); break;
                 case "player":
                     Player.transform.position = Position(options, "at", Player.transform.position);
+                    WriteMember();
                     break;
                 case "set":
                     if (!MelonPreferences.TrySetFromText(Arg(args, 0, "entry"), string.Join(" ", args.Skip(1)), out var error))
@@ -462,11 +468,13 @@ namespace Schedule1Opps.Host
         private string _lobbyFolder;
         private int _sent;
         private readonly HashSet<string> _received = new HashSet<string>();
+        private readonly Dictionary<string, Player> _members = new Dictionary<string, Player>();
 
         /// <summary>
-        /// The lobby between hosts on this machine: each member leaves a .member file in the shared folder, each lobby
-        /// message is a .msg file there, and every frame the messages of the other members are handed to the lobby
-        /// service in the order they were written.
+        /// The lobby between hosts on this machine: each member leaves a .member file in the shared folder (its player's
+        /// name and position, so every other member's player stands in this world as a Player), each lobby message is a
+        /// .msg file there, and every frame the messages of the other members are handed to the lobby service in the
+        /// order they were written.
         /// </summary>
         private void JoinLobby(string role, string folder)
         {
@@ -475,7 +483,7 @@ namespace Schedule1Opps.Host
             _lobbyFolder = Path.GetFullPath(folder);
             Directory.CreateDirectory(_lobbyFolder);
             if (!host) Player.PlayerCode = "7656119" + Environment.ProcessId.ToString("D10") + _lobbyFolder.Length;
-            File.WriteAllText(Path.Combine(_lobbyFolder, Player.PlayerCode + ".member"), Player.PlayerName);
+            WriteMember();
             foreach (var old in Directory.GetFiles(_lobbyFolder, "*.msg")) _received.Add(old);
             var lobby = Lobby.Instance;
             lobby.IsInLobby = true;
@@ -490,10 +498,31 @@ namespace Schedule1Opps.Host
             Say("in lobby " + _lobbyFolder + " as " + (host ? "host" : "client"));
         }
 
+        /// <summary>This player's member file: its name, then its position as x,z.</summary>
+        private void WriteMember()
+        {
+            if (_lobbyFolder == null) return;
+            var at = Player.transform.position;
+            string name = Path.Combine(_lobbyFolder, Player.PlayerCode);
+            File.WriteAllText(name + ".tmp", Player.PlayerName + "\n" + at.x.ToString(CultureInfo.InvariantCulture) + ","
+                + at.z.ToString(CultureInfo.InvariantCulture));
+            File.Move(name + ".tmp", name + ".member", true);
+        }
+
         private void PollLobby()
         {
             if (_lobbyFolder == null) return;
-            Lobby.Instance.PlayerCount = Directory.GetFiles(_lobbyFolder, "*.member").Length;
+            var members = Directory.GetFiles(_lobbyFolder, "*.member");
+            Lobby.Instance.PlayerCount = members.Length;
+            foreach (var file in members)
+            {
+                string code = Path.GetFileNameWithoutExtension(file);
+                var lines = File.ReadAllLines(file);
+                if (code == Player.PlayerCode || lines.Length < 2) continue;
+                var at = Point(lines[1]);
+                if (!_members.TryGetValue(code, out var member)) _members[code] = member = Player.Spawn(code, lines[0], at);
+                member.transform.position = at;
+            }
             foreach (var file in Directory.GetFiles(_lobbyFolder, "*.msg").OrderBy(f => f, StringComparer.Ordinal))
             {
                 if (!_received.Add(file) || file.EndsWith("-" + Player.PlayerCode + ".msg", StringComparison.Ordinal)) continue;
@@ -520,9 +549,11 @@ namespace Schedule1Opps.Host
             return (Number(parts[0]), Number(parts[parts.Length - 1]));
         }
 
-        private static Vector3 Position(Dictionary<string, string> options, string key, Vector3 fallback)
+        private static Vector3 Position(Dictionary<string, string> options, string key, Vector3 fallback) =>
+            options.TryGetValue(key, out var text) ? Point(text) : fallback;
+
+        private static Vector3 Point(string text)
         {
-            if (!options.TryGetValue(key, out var text)) return fallback;
             var parts = text.Split(',');
             return new Vector3(Number(parts[0]), 0f, Number(parts[1]));
         }

@@ -1,4 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Networking;
 using Schedule1Opps.Core;
@@ -6,9 +10,41 @@ using Xunit;
 
 namespace Schedule1Opps.Tests;
 
-/// <summary>Co-op: the test plays the other player on the lobby channel.</summary>
+/// <summary>Co-op: the test plays the other player on the lobby channel, or runs it as a second host.</summary>
 public class CoopTests
 {
+    /// <summary>A second host program beside the test's own, typed to like the first; Run returns what it printed.</summary>
+    private sealed class OtherHost : IDisposable
+    {
+        private readonly Process _process;
+
+        public OtherHost(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            _process = Process.Start(new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--fast" })
+            {
+                WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true,
+            });
+        }
+
+        /// <summary>Types the lines, then "cash", and reads up to that command's answer.</summary>
+        public string Run(params string[] lines)
+        {
+            foreach (string line in lines.Append("cash")) _process.StandardInput.WriteLine(line);
+            int answers = lines.Count(l => l.StartsWith("cash")) + 1;
+            var output = new System.Text.StringBuilder();
+            for (string read; answers > 0 && (read = _process.StandardOutput.ReadLine()) != null; output.AppendLine(read))
+                if (read.StartsWith("[host] cash")) answers--;
+            return output.ToString();
+        }
+
+        public void Dispose()
+        {
+            _process.StandardInput.WriteLine("quit");
+            if (!_process.WaitForExit(10000)) _process.Kill();
+        }
+    }
+
     private static List<string> Join(bool host)
     {
         var sent = new List<string>();
@@ -64,5 +100,33 @@ public class CoopTests
         Assert.Equal(OppStatus.Pacified, Game.Engine.State.Find("c1").Status);
         Assert.Equal(GrudgeKind.StoodUp, Game.Engine.State.Find("c2").DominantGrudge().Kind);
         Assert.Contains(sent, m => LedgerSyncProtocol.TryParsePush(m, out _));
+    }
+
+    [Fact]
+    public void An_opp_walks_up_to_the_joiner_whose_phone_opens_on_the_demand_and_the_host_is_paid()
+    {
+        using var game = new Game();
+        string lobby = Path.Combine(game.Folder, "lobby");
+        using var joiner = new OtherHost(Path.Combine(game.Folder, "joiner"));
+        game.Run("lobby host " + lobby, "save slot_1", "day 3", "cash 1000", "player at=300,300",
+            "customer c1 Kyle Cooley rel=2 at=30,0", "wait 2", "deal c1 units=0/2", "wait 1");
+        joiner.Run("lobby join " + lobby, "save slot_1", "day 3", "cash 500", "player at=0,0", "wait 3");
+        string due = "day " + Game.Engine.State.Find("c1").NextMoveDay;
+        joiner.Run(due);
+
+        string walk = game.Run(due, "wait 40");
+        Assert.Contains("Kyle Cooley is walking up to collect (30m)", walk);
+        Assert.Contains("[say] Kyle Cooley: ", walk);
+        Assert.Contains("presented a demand in person", walk);
+        float tribute = Game.Engine.PendingEncounter.Options[0].Cost;
+
+        string demand = joiner.Run("wait 1", "screen");
+        Assert.Contains("A DEMAND", demand);
+        Assert.Contains("[Pay " + Text.Money(tribute) + "]", demand);
+        joiner.Run("tap Pay", "wait 1");
+        game.Run("wait 1");
+        Assert.Equal(1000f - tribute, MoneyManager.Instance.cashBalance, 1);
+        Assert.Null(Game.Engine.PendingEncounter);
+        Assert.Equal(1, Game.Engine.State.Stats.EncountersResolved);
     }
 }
