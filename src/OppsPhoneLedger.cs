@@ -58,8 +58,8 @@ namespace Schedule1Opps
         private readonly Func<OppsEngine> _engine;
         private readonly ModSettings _settings;
         /// <summary>
-        /// Supplies the player's current cash, read only to decide which gift buttons are
-        /// interactable. When it is absent, cash counts as 0.
+        /// Supplies the player's current cash, read only to decide which gift buttons and
+        /// demand options are interactable. When it is absent, cash counts as 0.
         /// </summary>
         private readonly Func<float> _cash;
         /// <summary>
@@ -461,7 +461,7 @@ namespace Schedule1Opps
                 }
                 else if (engine.PendingEncounter != null)
                 {
-                    BuildEncounter(engine, engine.PendingEncounter);
+                    BuildEncounter(engine, engine.QuotePending(_cash != null ? _cash() : 0f));
                 }
                 else if (_tab == 0) BuildStreet(engine);
                 else if (_tab == 1) BuildOpps(engine);

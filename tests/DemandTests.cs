@@ -38,6 +38,25 @@ public class DemandTests
     }
 
     [Fact]
+    public void The_pay_option_follows_the_cash_carried_when_the_demand_is_shown()
+    {
+        using var game = OppOnTheBooks();
+        string shown = game.Run("cash 10", "day " + Game.Engine.State.Find("c1").NextMoveDay, "wait 2", "screen", "tap Pay");
+        Assert.Contains("You carry only $10.", shown);
+        Assert.Contains("no button \"Pay\"", shown);
+        float tribute = Game.Engine.PendingEncounter.Options[0].Cost;
+
+        game.Run("cash 5000", "phone close", "phone", "wait 1", "tap OPPS", "wait 0.5");
+        Assert.Contains("Not enough cash", game.Run("cash 10", "tap Pay", "wait 1", "screen"));
+        Assert.NotNull(Game.Engine.PendingEncounter);
+        Assert.Equal(10f, MoneyManager.Instance.cashBalance, 1);
+
+        game.Run("cash 5000", "tap RULES", "tap Pay", "wait 1");
+        Assert.Null(Game.Engine.PendingEncounter);
+        Assert.Equal(5000f - tribute, MoneyManager.Instance.cashBalance, 1);
+    }
+
+    [Fact]
     public void A_refusal_adds_three_heat_and_a_missed_deadline_five_with_an_expired_line()
     {
         using var game = OppOnTheBooks();

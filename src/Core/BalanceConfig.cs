@@ -30,6 +30,8 @@ public sealed class BalanceConfig
     public int DemandDeadlineDays { get; set; } = 2;
     public float ThreatBaseChance { get; set; } = 0.45f;
     public float RumorDamage { get; set; } = 0.04f;
+    /// <summary>How much harder a rumour spread over an ignored deadline hits.</summary>
+    public float IgnoredRumorFactor { get; set; } = 1.5f;
     public float SpiteSeverity { get; set; } = 10f;
     public float InterestRate { get; set; } = 0.25f;
     public float LoudmouthHeat { get; set; } = 4f;

@@ -56,7 +56,7 @@ public static class Mechanics
     {
         switch (kind)
         {
-            case VendettaKind.Gossip: return "Refusing or ignoring them spreads a rumour to 1 customer plus 1 per two ranks, each losing " + b.RumorDamage.ToString("0.00", CultureInfo.InvariantCulture) + " relationship per rank.";
+            case VendettaKind.Gossip: return "Refusing or ignoring them spreads a rumour to 1 customer plus 1 per two ranks, each losing " + b.RumorDamage.ToString("0.00", CultureInfo.InvariantCulture) + " relationship per rank (" + (b.RumorDamage * b.IgnoredRumorFactor).ToString("0.00", CultureInfo.InvariantCulture) + " for an ignored deadline).";
             case VendettaKind.Spite: return "Refusing or ignoring them adds " + Math.Round(b.SpiteSeverity) + " grudge points on top.";
             case VendettaKind.Interest: return "Refusing or ignoring them raises their next tribute by " + Percent(b.InterestRate) + ".";
             default: return "Refusing or ignoring them adds " + Math.Round(b.LoudmouthHeat) + " extra heat.";

@@ -170,28 +170,43 @@ public sealed partial class OppsEngine
             case EncounterKind.Shakedown: e.Title = who + " wants " + Text.Money(tribute); e.Body = "They brought friends to make the point."; break;
             default: e.Title = who + " wants " + Text.Money(tribute); e.Body = "They remember every bad deal, and they want paying for it."; break;
         }
-        e.Options.Add(new EncounterOption
-        {
-            Kind = ResolutionKind.Settle, Label = "Pay " + Text.Money(tribute), Cost = tribute, Enabled = cash >= tribute,
-            Hint = cash >= tribute ? "Heat -4. They leave you alone until their next move." : "You carry only " + Text.Money(cash) + ".",
-        });
+        e.Options.Add(new EncounterOption { Kind = ResolutionKind.Settle, Label = "Pay " + Text.Money(tribute), Cost = tribute });
         if (kind != EncounterKind.PactStrikes && kind != EncounterKind.TruceOffer)
             e.Options.Add(new EncounterOption { Kind = ResolutionKind.Threaten, Label = "Threaten them", Hint = Mechanics.Percent(ThreatChance(r)) + " they back down (heat +2); otherwise heat +5 and it gets worse." });
         if (kind == EncounterKind.Ultimatum || kind == EncounterKind.TruceOffer)
         {
             float truce = kind == EncounterKind.TruceOffer ? tribute : tribute * 2f;
-            string blocker = TruceBlocker(r);
-            e.Options.Add(new EncounterOption
-            {
-                Kind = ResolutionKind.Truce, Label = "Offer a truce (" + Text.Money(truce) + ")", Cost = truce,
-                Enabled = blocker == "open" && cash >= truce, Hint = blocker == "open" ? "Heat -6. They go dormant." : "Truce: " + blocker,
-            });
+            e.Options.Add(new EncounterOption { Kind = ResolutionKind.Truce, Label = "Offer a truce (" + Text.Money(truce) + ")", Cost = truce });
         }
         e.Options.Add(new EncounterOption { Kind = ResolutionKind.Refuse, Label = "Refuse", Hint = "Heat +3. " + Mechanics.VendettaEffect(r.Vendetta, Balance) });
         State.Pending = e;
+        QuotePending(cash);
         Emit(EngineEventKind.Surfaced, who + " came to collect.", e.Title, true);
         AddLog(day, who + " demanded " + Text.Money(tribute) + ", due by Day " + e.ExpiresDay + ".");
         Dirty = true;
+        return e;
+    }
+
+    /// <summary>The demand on the table, its pay and truce options enabled and hinted by the cash the player carries now.</summary>
+    public Encounter? QuotePending(float cash)
+    {
+        Encounter? e = State.Pending;
+        CustomerRecord? r = e != null ? State.Find(e.RecordId) : null;
+        if (e == null || r == null) return e;
+        foreach (EncounterOption o in e.Options)
+        {
+            if (o.Kind == ResolutionKind.Settle)
+            {
+                o.Enabled = cash >= o.Cost;
+                o.Hint = o.Enabled ? "Heat -4. They leave you alone until their next move." : "You carry only " + Text.Money(cash) + ".";
+            }
+            else if (o.Kind == ResolutionKind.Truce)
+            {
+                string blocker = TruceBlocker(r);
+                o.Enabled = blocker == "open" && cash >= o.Cost;
+                o.Hint = blocker == "open" ? "Heat -6. They go dormant." : "Truce: " + blocker;
+            }
+        }
         return e;
     }
 

@@ -253,7 +253,7 @@ public sealed partial class OppsEngine
     /// <summary>Relationship each rumour costs; an ignored deadline spreads half again as hard.</summary>
     public float RumorDamageFor(CustomerRecord r, bool ignored)
     {
-        return Balance.RumorDamage * Math.Max(1, r.Rank) * (ignored ? 1.5f : 1f);
+        return Balance.RumorDamage * Math.Max(1, r.Rank) * (ignored ? Balance.IgnoredRumorFactor : 1f);
     }
 
     public int RankFloorFor(CustomerRecord r) { return r.HasScar(ScarKind.Bloodsworn) ? Mechanics.BloodswornRankFloor : 1; }
