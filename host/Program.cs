@@ -107,7 +107,7 @@ namespace Schedule1Opps.Host
             managers.AddComponent<TextInputScreen>();
             managers.AddComponent<MouseController>();
             HandoverScreen = new GameObject("HandoverScreen").AddComponent<HandoverScreenContractMode>();
-            Player = Player.Spawn("76561190000000001", "Player", Vector3.zero);
+            Player = Player.Spawn("player-1", "Player", Vector3.zero);
             Phone = Phone.Build();
             SceneManager.ActiveSceneName = "Menu";
 
@@ -384,7 +384,7 @@ namespace Schedule1Opps.Host
 
         // ── Handover ────────────────────────────────────────────────────
 
-        /// <summary>The customer's open contract (one product, "ogkush"), created on first use; units/payment update it.</summary>
+        /// <summary>The customer's open contract (one product, "weed"), created on first use; units/payment update it.</summary>
         private Contract ContractFor(Customer customer, Dictionary<string, string> options)
         {
             var contract = customer.CurrentContract;
@@ -392,7 +392,7 @@ namespace Schedule1Opps.Host
             {
                 contract = new GameObject("Contract (" + customer.NPC.ID + ")").AddComponent<Contract>();
                 contract.Payment = 150f;
-                contract.ProductList.entries.Add(new ProductList.Entry { ProductID = "ogkush", Quantity = 2 });
+                contract.ProductList.entries.Add(new ProductList.Entry { ProductID = "weed", Quantity = 2 });
                 customer.CurrentContract = contract;
             }
             if (options.TryGetValue("units", out var units) && units.Contains('/'))
@@ -411,7 +411,7 @@ namespace Schedule1Opps.Host
             int asked = contract.ProductList.entries[0].Quantity;
             int given = options.TryGetValue("units", out var units) ? (int)Number(units.Split('/')[0]) : asked;
             var quality = (EQuality)(int)Number(Option(options, "quality", ((int)customer.CustomerData.Standards).ToString()));
-            _product ??= new ItemDefinition { ID = "ogkush", Name = "OG Kush" };
+            _product ??= new ItemDefinition { ID = "weed", Name = "Weed" };
             var items = new ItemList();
             if (given > 0) items.Add(new ProductItemInstance(_product, given, quality));
             Say("handing " + given + "/" + asked + " at quality " + quality + " to " + customer.NPC.FullName
@@ -482,7 +482,7 @@ namespace Schedule1Opps.Host
             if (!host && !role.Equals("join", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("say host or join");
             _lobbyFolder = Path.GetFullPath(folder);
             Directory.CreateDirectory(_lobbyFolder);
-            if (!host) Player.PlayerCode = "7656119" + Environment.ProcessId.ToString("D10") + _lobbyFolder.Length;
+            if (!host) Player.PlayerCode = "player-" + Environment.ProcessId;
             WriteMember();
             foreach (var old in Directory.GetFiles(_lobbyFolder, "*.msg")) _received.Add(old);
             var lobby = Lobby.Instance;

@@ -1,6 +1,6 @@
 /*
- * Runs after each Customer.HandoverCancelled call and forwards the cancelling customer to the mod
- * instance.
+ * Runs after each Customer.HandoverCancelled call and forwards the cancelling customer, with its
+ * current contract, to the mod instance.
  */
 using System;
 using HarmonyLib;

@@ -18,7 +18,7 @@ using MelonLoader;
 using Schedule1Opps.Core;
 using UnityEngine;
 
-[assembly: MelonInfo(typeof(Schedule1Opps.OppsMod), "Schedule1 Opps", "1.3.0", "Schedule1Opps")]
+[assembly: MelonInfo(typeof(Schedule1Opps.OppsMod), "Schedule 1 Opps", "1.3.0", "Schedule1Opps")]
 
 namespace Schedule1Opps
 {

@@ -336,7 +336,7 @@ namespace Schedule1Opps
             GUILayout.Space(4f * scale);
 
             // Dead and Turned records get a status line instead of buttons. Every other status,
-            // including Paid and Cowed, can still be gifted or cut loose.
+            // including Pacified and Cowed, can still be gifted or cut loose.
             if (record.Status == OppStatus.Dead)
             {
                 GUILayout.Label("Dead until Day " + record.ReturnDay + ". They will be back. They always come back.", _small);
@@ -643,7 +643,7 @@ namespace Schedule1Opps
                 case OppStatus.Cowed:
                     return "quiet until Day " + record.CowedUntilDay;
                 case OppStatus.Pacified:
-                    // A Paid record with a negative PacifiedUntilDay has no pacification end and
+                    // A Pacified record with a negative PacifiedUntilDay has no pacification end and
                     // reads "dormant".
                     return record.PacifiedUntilDay >= 0 ? "pacified until Day " + record.PacifiedUntilDay : "dormant";
                 case OppStatus.Dead:

@@ -755,7 +755,7 @@ namespace Schedule1Opps
         {
             var record = engine.State.Find(_recordId);
             // The visit is abandoned if the record is gone, its Rank is 0, its status is no longer
-            // Fresh, or the officer stops being ready.
+            // Active, or the officer stops being ready.
             if (record == null || record.Rank == 0 || record.Status != OppStatus.Active || !Ready(_officer))
             {
                 Abandon(engine, day, "the officer is no longer available");

@@ -188,7 +188,7 @@ namespace Il2CppScheduleOne.Networking
     }
 
     /// <summary>
-    /// The Steam lobby. Not in a lobby by default (solo play). Stand-in only: the setters, and MessageSent, raised with
+    /// The game's lobby. Not in a lobby by default (solo play). Stand-in only: the setters, and MessageSent, raised with
     /// every SendLobbyMessage, for a transport to carry it to the other members.
     /// </summary>
     public class Lobby : DevUtilities.Singleton<Lobby>

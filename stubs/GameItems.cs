@@ -277,9 +277,6 @@ namespace Il2CppScheduleOne.Economy
             new System.Collections.Generic.Dictionary<EDrugType, float>();
 
         public float GetAffinity(EDrugType type) => _affinity.TryGetValue(type, out var value) ? value : 0f;
-
-        /// <summary>Stand-in only.</summary>
-        public void SetAffinity(EDrugType type, float value) => _affinity[type] = Math.Max(-1f, Math.Min(1f, value));
     }
 
     /// <summary>
@@ -334,10 +331,6 @@ namespace Il2CppScheduleOne.Economy
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void HandoverCancelled()
         {
-            HandoversCancelled++;
         }
-
-        /// <summary>Stand-in only: how many handovers were cancelled.</summary>
-        public int HandoversCancelled { get; private set; }
     }
 }

@@ -78,8 +78,6 @@ namespace Il2CppScheduleOne.NPCs
     /// <summary>An NPC's life state.</summary>
     public class NPCHealth : MonoBehaviour
     {
-        private Player _lastAttacker;
-
         public NPC _npc => GetComponent<NPC>();
         public bool IsDead { get; private set; }
         public bool IsKnockedOut { get; private set; }
@@ -111,7 +109,6 @@ namespace Il2CppScheduleOne.NPCs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void NotifyAttackedByPlayer(Player player)
         {
-            _lastAttacker = player;
         }
     }
 
@@ -122,7 +119,6 @@ namespace Il2CppScheduleOne.NPCs
 
         public float WalkSpeed { get; set; } = 1.4f;
         public Vector3 CurrentDestination { get; private set; }
-        public bool IsMoving => _hasDestination;
 
         protected virtual void Awake() => StandIn.Frame += Walk;
 

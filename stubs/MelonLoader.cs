@@ -28,20 +28,6 @@ namespace MelonLoader
         public string DownloadLink { get; }
     }
 
-    /// <summary>[assembly: MelonGame(developer, name)]; recorded only.</summary>
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class MelonGameAttribute : Attribute
-    {
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
-    }
-
     public abstract class MelonBase
     {
         private MelonLogger.Instance _logger;
@@ -98,8 +84,6 @@ namespace MelonLoader
             Categories.Add(category);
             return category;
         }
-
-        public static void Save() { }
 
         /// <summary>The entry with this identifier in any category (exact match first, then ignoring case), or null.</summary>
         private static MelonPreferences_Entry FindEntry(string identifier)

@@ -575,8 +575,6 @@ namespace UnityEngine
             return current;
         }
 
-        public int GetSiblingIndex() => ParentField?.Children.IndexOf(this) ?? 0;
-
         public void SetSiblingIndex(int index)
         {
             if (ParentField is null) return;

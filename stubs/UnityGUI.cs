@@ -1,6 +1,6 @@
 // Stand-in for Unity's immediate-mode GUI (not the real engine): GUI, GUILayout, GUILayoutUtility, GUIStyle, GUISkin.
 // Nothing is rendered; what is drawn is RECORDED as text lines in GUI.Drawn (cleared by StandIn.Step), and
-// GUILayout.Button returns true only for a click queued with GUI.QueueClick. Also the text enums FontStyle,
+// GUILayout.Button returns true only for a click taken from GUI's click list, which nothing fills here. Also the text enums FontStyle,
 // TextAnchor, HorizontalWrapMode, VerticalWrapMode.
 using System;
 using System.Collections.Generic;
@@ -30,7 +30,6 @@ namespace UnityEngine
 
     public static class GUI
     {
-        private static readonly List<string> Queued = new List<string>();
         private static readonly List<string> Clicks = new List<string>();
 
         /// <summary>
@@ -38,12 +37,6 @@ namespace UnityEngine
         /// "[text]" ("[text] (disabled)" while GUI.enabled is false).
         /// </summary>
         public static readonly List<string> Drawn = new List<string>();
-
-        /// <summary>
-        /// Stand-in only: during the next frame (after the next StandIn.Step) the first GUILayout.Button whose text
-        /// equals buttonText (ignoring case and surrounding spaces) returns true, once. Unused clicks expire at the Step after.
-        /// </summary>
-        public static void QueueClick(string buttonText) => Queued.Add(buttonText.Trim());
 
         public static bool enabled { get; set; } = true;
 
@@ -71,8 +64,6 @@ namespace UnityEngine
         {
             Drawn.Clear();
             Clicks.Clear();
-            Clicks.AddRange(Queued);
-            Queued.Clear();
         }
     }
 
@@ -89,7 +80,7 @@ namespace UnityEngine
 
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
 
-        /// <summary>Records "[text]"; true only for a click queued with GUI.QueueClick (and GUI.enabled).</summary>
+        /// <summary>Records "[text]"; true only for a click in GUI's click list (and GUI.enabled).</summary>
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
         {
             GUI.Record(GUI.enabled ? $"[{text}]" : $"[{text}] (disabled)");

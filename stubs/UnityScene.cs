@@ -45,8 +45,6 @@ namespace UnityEngine.AI
     public class NavMeshPath
     {
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public Vector3[] corners { get; internal set; } = new Vector3[0];
     }
 
     /// <summary>A flat, open world: every point is on the mesh and every path is a straight line.</summary>
@@ -63,7 +61,6 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.status = NavMeshPathStatus.PathComplete;
-            path.corners = new[] { sourcePosition, targetPosition };
             return true;
         }
     }

@@ -38,7 +38,7 @@ public class CustomerTests
 
         float score = Game.Engine.GrudgeScore(Record("c1"));
         game.Run("phone close", "deal c1", "wait 2.5");
-        Assert.True(Game.Engine.GrudgeScore(Record("c1")) < score);
+        Assert.Equal(score - Game.Engine.Balance.CleanDealRelief, Game.Engine.GrudgeScore(Record("c1")), 2);
     }
 
     [Fact]
@@ -76,9 +76,9 @@ public class CustomerTests
         game.Run("save slot_1", "day 3", "customer c1 Kyle Cooley rel=4", "customer c2 Jess Ray rel=4", "wait 2");
         Customer customer = Game.Npc("c1").GetComponent<Customer>();
         var contract = new GameObject("Contract").AddComponent<Contract>();
-        contract.ProductList.entries.Add(new ProductList.Entry { ProductID = "ogkush", Quantity = 2 });
+        contract.ProductList.entries.Add(new ProductList.Entry { ProductID = "weed", Quantity = 2 });
         var items = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
-        items.Add(new ProductItemInstance(new ItemDefinition { ID = "ogkush" }, 1, EQuality.Standard));
+        items.Add(new ProductItemInstance(new ItemDefinition { ID = "weed" }, 1, EQuality.Standard));
         customer.ProcessHandover(contract, items, true, false);
         customer.ProcessHandover(contract, items, true, false);
         game.Run("wait 1");

@@ -29,10 +29,12 @@ public class DemandTests
         Assert.Contains("Deadline: Day " + (kyle.NextMoveDay + 2), demand);
         float tribute = Game.Engine.PendingEncounter.Options[0].Cost;
         float relationship = kyle.Profile.Relationship;
+        float heat = Game.Engine.Notoriety;
 
         string result = game.Run("tap Pay", "wait 2", "screen");
         Assert.Contains("RESULT", result);
         Assert.Equal(1000f - tribute, MoneyManager.Instance.cashBalance, 1);
+        Assert.Equal(heat - 4f, Game.Engine.Notoriety, 2);
         Assert.True(Game.Engine.State.Find("c1").Profile.Relationship > relationship);
         Assert.Equal(1, Game.Engine.State.Stats.EncountersResolved);
     }
@@ -65,6 +67,7 @@ public class DemandTests
         float heat = Game.Engine.Notoriety;
         game.Run("tap Refuse", "wait 1", "tap CONTINUE");
         Assert.Equal(heat + 3f, Game.Engine.Notoriety, 2);
+        Assert.Equal(Game.Engine.Balance.InterestRate, kyle.TributeBump, 3); // the Interest vendetta
 
         heat = Game.Engine.Notoriety;
         string log = game.Run("day " + kyle.NextMoveDay, "wait 1");
@@ -79,11 +82,11 @@ public class DemandTests
     {
         using var game = OppOnTheBooks();
         game.Run("deal c2 units=0/2", "wait 1", "phone", "wait 1", "tap OPPS", "wait 0.5", "tap OPPS 2");
-        float tribute = Game.Engine.TributeFor(Game.Engine.State.Find("c1"));
+        string pacified = Game.Engine.Opps()[0].Id; // the first card, whose gift button is tapped
+        float tribute = Game.Engine.TributeFor(Game.Engine.State.Find(pacified));
         float half = (float)System.Math.Round(System.Math.Max(50f, tribute * 0.5f) / 5f) * 5f;
         game.Run("tap Gift " + Text.Money(half), "wait 0.5", "tap CONTINUE", "tap OPPS 2");
         Assert.Equal(1000f - half, MoneyManager.Instance.cashBalance, 1);
-        var pacified = Game.Engine.State.Find("c1").Status == OppStatus.Pacified ? "c1" : "c2";
         Assert.Equal(OppStatus.Pacified, Game.Engine.State.Find(pacified).Status);
 
         string other = pacified == "c1" ? "c2" : "c1";

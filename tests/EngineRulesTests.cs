@@ -38,34 +38,6 @@ public class EngineRulesTests
     }
 
     [Fact]
-    public void Deal_scoring_watches_then_makes_an_opp_and_a_clean_deal_cools()
-    {
-        var engine = NewEngine();
-        var r = Customer(engine, "c1");
-        engine.ObserveDeal(new DealObservation { CustomerId = "c1", Day = 1, QuantityMatch = 1f, LowestQuality = 1, RequiredQuality = 1 }, 1);
-        Assert.Equal(OppStatus.Clean, r.Status);
-
-        engine.ObserveDeal(new DealObservation { CustomerId = "c1", Day = 1, QuantityMatch = 1f, LowestQuality = 0, RequiredQuality = 2 }, 1);
-        Assert.Equal(OppStatus.Watching, r.Status);
-        Assert.Equal(GrudgeKind.BadProduct, r.DominantGrudge().Kind);
-        Assert.Contains(engine.DrainEvents(), e => e.Kind == EngineEventKind.Watching && e.Toast);
-
-        engine.ObserveDeal(new DealObservation { CustomerId = "c1", Day = 1, Cancelled = true, QuantityMatch = 1f }, 1);
-        Assert.Contains(r.Grudges, g => g.Kind == GrudgeKind.StoodUp);
-        Short(engine, "c1");
-        Short(engine, "c1");
-        Assert.True(engine.GrudgeScore(r) >= engine.Balance.OppThreshold);
-        Assert.Equal(1, r.Rank);
-        Assert.Equal(OppStatus.Active, r.Status);
-        Assert.Equal(1, engine.State.Stats.OppsBorn);
-        Assert.Contains(engine.Opps(), x => x.Id == "c1");
-
-        float before = engine.GrudgeScore(r);
-        engine.ObserveDeal(new DealObservation { CustomerId = "c1", Day = 2, QuantityMatch = 1f, LowestQuality = 1, RequiredQuality = 1 }, 2);
-        Assert.Equal(before - engine.Balance.CleanDealRelief, engine.GrudgeScore(r), 3);
-    }
-
-    [Fact]
     public void Difficulty_and_personality_scale_a_grudge()
     {
         var easy = OppsEngine.CreateNew(new BalanceConfig { DifficultyScale = 0.5f }.Sanitize(), "s", 1UL, "v");
@@ -138,42 +110,6 @@ public class EngineRulesTests
         engine.TickDay(r.NextMoveDay, cash, true);
         Assert.NotNull(engine.PendingEncounter);
         return engine.PendingEncounter;
-    }
-
-    [Fact]
-    public void Answers_move_heat_by_the_printed_amounts()
-    {
-        var engine = NewEngine();
-        var r = Opp(engine, "c1");
-        engine.State.ActionHeat = 20f;
-        r.Vendetta = VendettaKind.Interest;
-        var demand = DueDemand(engine, r);
-        Assert.Contains(engine.DrainEvents(), e => e.Kind == EngineEventKind.Surfaced);
-        float tribute = demand.Options.First(o => o.Kind == ResolutionKind.Settle).Cost;
-        float heat = engine.Notoriety;
-        var paid = engine.Resolve(ResolutionKind.Settle, r.NextMoveDay, 10000f);
-        Assert.True(paid.Accepted);
-        Assert.Null(engine.PendingEncounter);
-        Assert.Equal(-tribute, paid.Effects.Where(e => e.Kind == EffectKind.Cash).Sum(e => e.Amount));
-        Assert.Contains(paid.Effects, e => e.Kind == EffectKind.RecoveryRelation && e.RecordId == "c1" && e.Amount > 0f);
-        Assert.Equal(heat - 4f, engine.Notoriety, 3);
-
-        DueDemand(engine, r);
-        heat = engine.Notoriety;
-        var refused = engine.Resolve(ResolutionKind.Refuse, engine.State.LastDay, 0f);
-        Assert.Equal(1, r.Rank);
-        Assert.Equal(heat + 3f, engine.Notoriety, 3);
-        Assert.Equal(engine.Balance.InterestRate, r.TributeBump, 3);
-
-        var late = DueDemand(engine, r);
-        heat = engine.Notoriety;
-        engine.TickDay(late.ExpiresDay + 1, 0f, false);
-        var auto = engine.DrainAutoResults();
-        Assert.Single(auto);
-        Assert.True(auto[0].Accepted);
-        Assert.Null(engine.PendingEncounter);
-        Assert.Equal(2, r.Rank); // the second strike raises the rank, and the rank adds 4 heat
-        Assert.Equal(heat + 5f + 4f, engine.Notoriety, 3);
     }
 
     [Fact]
@@ -323,7 +259,7 @@ public class EngineRulesTests
         Assert.Equal(engine.Rng.NextULong(), copy.Rng.NextULong());
 
         var broken = SaveCodec.Decode("{ not json", out var problems);
-        Assert.NotNull(broken);
+        Assert.Empty(broken.Records);
         Assert.Contains(problems, w => w.Contains("not valid JSON"));
     }
 
@@ -338,7 +274,7 @@ public class EngineRulesTests
         {
             var store = new SaveStore();
             Assert.Null(store.Load("slot_1", out var none));
-            Assert.NotNull(none);
+            Assert.Empty(none);
             Assert.True(store.Save(NewEngine().Export("slot_1"), "slot_1"));
             Assert.NotNull(store.Load("slot_1", out _));
             store.Archive("slot_1");
