@@ -270,13 +270,10 @@ namespace Il2CppScheduleOne.Economy
         public int MaxOrdersPerWeek { get; set; } = 3;
     }
 
-    /// <summary>How much a customer likes each drug type (-1..1).</summary>
+    /// <summary>How much a customer likes each drug type (-1..1); the stand-in's customers lean neither way (0).</summary>
     public class CustomerAffinityData : Il2CppSystem.Object
     {
-        private readonly System.Collections.Generic.Dictionary<EDrugType, float> _affinity =
-            new System.Collections.Generic.Dictionary<EDrugType, float>();
-
-        public float GetAffinity(EDrugType type) => _affinity.TryGetValue(type, out var value) ? value : 0f;
+        public float GetAffinity(EDrugType type) => 0f;
     }
 
     /// <summary>
