@@ -98,7 +98,7 @@ internal sealed class LobbyLedgerSync
 				_mod.LedgerMessage("No host ledger yet", "The host did not answer. Your local ledger was kept; press REFRESH to try again.");
 			}
 		}
-		else if (now >= _nextRequest) SendRequest();
+		else if (now >= _nextRequest && _attempts < MaxAttempts) SendRequest();
 	}
 
 	internal void Request(bool manual)
@@ -225,8 +225,8 @@ internal sealed class LobbyLedgerSync
 		if (!LedgerSyncProtocol.TryParseChunk(message, out var nonce, out var index, out var count, out var hash, out var data)) return;
 		if (!_awaiting || string.IsNullOrEmpty(_nonce) || nonce != _nonce) return;
 		if (_total == 0) _total = count;
-		if (_total != count || _hash == null) _hash = hash;
 		if (_total != count) return;
+		if (_hash == null) _hash = hash;
 		if (!string.Equals(_hash, hash, StringComparison.Ordinal))
 		{
 			OppsMod.Log("[sync] rejected a snapshot with mixed chunk hashes.");
@@ -305,8 +305,8 @@ internal sealed class LobbyLedgerSync
 		_nextSend = UnityEngine.Time.unscaledTime + SendIntervalSeconds;
 		var lobby = Il2CppScheduleOne.DevUtilities.Singleton<Lobby>.Instance;
 		if (lobby == null || !lobby.IsInLobby) { _outbox.Clear(); return; }
-		var message = _outbox.Dequeue();
-		try { lobby.SendLobbyMessage(message); _warnedSend = false; }
+		var message = _outbox.Peek();
+		try { lobby.SendLobbyMessage(message); _outbox.Dequeue(); _warnedSend = false; }
 		catch (Exception ex)
 		{
 			// Warn once until a send succeeds again.

@@ -454,7 +454,7 @@ namespace Schedule1Opps
                 {
                     stale = true; why = "the ledger was written for a different save";
                 }
-                else if (loaded.SaveCreatedTicks == 0 && day >= 0 && day <= 2)
+                else if (loaded.SaveCreatedTicks == 0 && day > 0 && day <= 2)
                 {
                     // A brand-new save in a slot that once held a different one.
                     stale = true; why = "the ledger predates save-identity tracking";

@@ -1218,7 +1218,7 @@ namespace Schedule1Opps
                 {
                 }
 
-                try { UnityEngine.Object.Destroy(existingIcon.gameObject); } catch { break; }
+                try { existingIcon.SetParent(null, false); UnityEngine.Object.Destroy(existingIcon.gameObject); } catch { break; }
             }
         }
 
@@ -2118,7 +2118,7 @@ namespace Schedule1Opps
                     {
                         for (int y = bottom; y < top; y++)
                         {
-                            pixels[x * size + y] = bar == 0 ? Brass : Porcelain;
+                            pixels[y * size + x] = bar == 0 ? Brass : Porcelain;
                         }
                     }
                 }

@@ -82,6 +82,12 @@ public class CoopTests
         Lobby.Instance._lobbyService.Receive(LedgerSyncProtocol.Push("p2"));
         foreach (string chunk in Snapshot("p2", 42)) Lobby.Instance._lobbyService.Receive(chunk);
         Assert.Contains("[sync] rejected the host snapshot: it belongs to a different save.", game.Run("wait 1"));
+
+        // A request the host never answers is sent four times, then given up with a message.
+        sent.Clear();
+        log = game.Run("tap REFRESH", "wait 40");
+        Assert.Equal(4, sent.Count(m => LedgerSyncProtocol.TryParseRequest(m, out _)));
+        Assert.Contains("the host did not answer after 4 attempts", log);
     }
 
     [Fact]

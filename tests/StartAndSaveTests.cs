@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Schedule1Opps.Tests;
@@ -43,6 +44,13 @@ public class StartAndSaveTests
         {
             string log = again.Run("save slot_1", "day 3", "wait 1");
             Assert.Contains("Ledger for slot_1: 0 opps, 1 watching", log);
+        }
+        // A ledger from before save identities is kept while the game still reports day 0.
+        using (var older = new Game(folder))
+        {
+            File.WriteAllText(Path.Combine(older.Ledgers, "slot_1.ledger.json"),
+                Regex.Replace(LedgerText(older), "\"SaveCreatedTicks\": \\d+", "\"SaveCreatedTicks\": 0"));
+            Assert.Contains("Ledger for slot_1: 0 opps, 1 watching", older.Run("day 0", "save slot_1", "wait 1"));
         }
     }
 
