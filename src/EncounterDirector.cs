@@ -249,10 +249,10 @@ namespace Schedule1Opps
 
             Vector3 npcPos = npc.transform.position;
 
-            float distanceOrMax;
+            float distance;
             // Returns the chosen player and its distance. A null return skips nothing and changes
             // no state, so the next check retries the same record.
-            Il2CppScheduleOne.PlayerScripts.Player target = PickTarget(npcPos, out distanceOrMax);
+            Il2CppScheduleOne.PlayerScripts.Player target = PickTarget(npcPos, out distance);
             if (target == null) return; // nobody fit to receive it; try again shortly
 
             Vector3 playerPos = target.transform.position;
@@ -262,26 +262,26 @@ namespace Schedule1Opps
             // 18–30 m ring around them. For example, an NPC 120 m away reappears about 20 m behind
             // the player and walks the rest.
             bool pathComplete = HasCompletePath(npcPos, playerPos);
-            if (distanceOrMax > WarpBeyondDistance || !pathComplete)
+            if (distance > WarpBeyondDistance || !pathComplete)
             {
-                Vector3 driveUp;
-                if (!TryPointBehindPlayer(playerPos, target.transform.forward, out driveUp)
-                    && !TryPointNearPlayer(playerPos, 18f, 30f, out driveUp))
+                Vector3 warpPoint;
+                if (!TryPointBehindPlayer(playerPos, target.transform.forward, out warpPoint)
+                    && !TryPointNearPlayer(playerPos, 18f, 30f, out warpPoint))
                 {
                     Skip(engine, record.Id, day, "no walkable approach");
                     return;
                 }
-                if (!HasCompletePath(driveUp, playerPos))
+                if (!HasCompletePath(warpPoint, playerPos))
                 {
                     Skip(engine, record.Id, day, "no complete path to the player");
                     return;
                 }
                 try
                 {
-                    npc.Movement.Warp(driveUp);
+                    npc.Movement.Warp(warpPoint);
                     // Distance is recomputed from the warp point so the log reports the walk that
                     // actually remains.
-                    distanceOrMax = Vector3.Distance(driveUp, playerPos);
+                    distance = Vector3.Distance(warpPoint, playerPos);
                 }
                 catch (Exception ex)
                 {
@@ -320,7 +320,7 @@ namespace Schedule1Opps
 
             // The notification respects the Notifications setting through Notify.
             Notify(settings, "Someone is coming", record.Name + " is on their way to see you.");
-            OppsMod.Log("[visit] " + record.Name + " is walking up to collect (" + Mathf.RoundToInt(distanceOrMax).ToString() + "m).");
+            OppsMod.Log("[visit] " + record.Name + " is walking up to collect (" + Mathf.RoundToInt(distance).ToString() + "m).");
         }
 
         // --- approaching ---------------------------------------------------------------------------------
@@ -446,8 +446,8 @@ namespace Schedule1Opps
             // null, the visit is abandoned.
             if (!_opened && now - _arrivedAt >= ArrivalBeatSeconds)
             {
-                Encounter enrolled = engine.BeginEncounter(record.Id, day, GameBridge.Cash());
-                if (enrolled != null)
+                Encounter encounter = engine.BeginEncounter(record.Id, day, GameBridge.Cash());
+                if (encounter != null)
                 {
                     _opened = true;
                     _openedAt = now;
@@ -601,7 +601,7 @@ namespace Schedule1Opps
             // player, the local player is used without the Usable checks. The returned distance is
             // then recomputed for the chosen player.
             distance = float.MaxValue;
-            Il2CppScheduleOne.PlayerScripts.Player fallback = null;
+            Il2CppScheduleOne.PlayerScripts.Player chosen = null;
             List<Il2CppScheduleOne.PlayerScripts.Player> ready = new List<Il2CppScheduleOne.PlayerScripts.Player>();
 
             Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.PlayerScripts.Player> players = Il2CppScheduleOne.PlayerScripts.Player.PlayerList;
@@ -621,7 +621,7 @@ namespace Schedule1Opps
                 }
             }
 
-            if (ready.Count == 0) fallback = Il2CppScheduleOne.PlayerScripts.Player.Local;
+            if (ready.Count == 0) chosen = Il2CppScheduleOne.PlayerScripts.Player.Local;
             else
             {
                 // Whoever is within a few metres of the nearest player's distance.
@@ -633,13 +633,13 @@ namespace Schedule1Opps
                     catch (Exception) { continue; }
                     if (d <= distance + 3f) near.Add(ready[i]);
                 }
-                fallback = near.Count > 0 ? near[UnityEngine.Random.Range(0, near.Count)] : ready[0];
+                chosen = near.Count > 0 ? near[UnityEngine.Random.Range(0, near.Count)] : ready[0];
             }
 
-            if (fallback == null) return null;
-            try { distance = Vector3.Distance(npcPos, fallback.transform.position); }
+            if (chosen == null) return null;
+            try { distance = Vector3.Distance(npcPos, chosen.transform.position); }
             catch (Exception) { distance = 0f; }
-            return fallback;
+            return chosen;
         }
 
         /// <summary>

@@ -184,8 +184,8 @@ namespace Schedule1Opps
             DrawTabs(scale);
             // 154 scaled pixels are reserved for the header, tabs and footer, and the scroll view
             // gets the rest. At scale 1 with a full 724 height, that leaves 570.
-            float body = height - 154f * scale;
-            _scroll = GUILayout.BeginScrollView(_scroll, false, false, new GUILayoutOption[] { GUILayout.Height(body) });
+            float scrollHeight = height - 154f * scale;
+            _scroll = GUILayout.BeginScrollView(_scroll, false, false, new GUILayoutOption[] { GUILayout.Height(scrollHeight) });
             if (_tab == 0)
             {
                 DrawOppsTab(scale);
