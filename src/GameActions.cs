@@ -109,8 +109,8 @@ namespace Schedule1Opps
             try
             {
                 // Clamped to 0–1 before scaling: 0.4 sets 2, 1.3 sets 5, and -0.2 sets 0.
-                float custom = Math.Max(0f, Math.Min(1f, normalisedValue)) * 5f;
-                data.SetRelationship(custom, GameBridge.IsHost());
+                float scaled = Math.Max(0f, Math.Min(1f, normalisedValue)) * 5f;
+                data.SetRelationship(scaled, GameBridge.IsHost());
             }
             catch (Exception ex) { Log("relationship set failed for " + id + ": " + ex.Message); }
         }

@@ -23,8 +23,7 @@ internal static class HandoverPatch
     {
         try
         {
-            var mod = OppsMod.Instance;
-            mod?.HandleHandover(__instance, contract, items, handoverByPlayer, false);
+            OppsMod.Instance?.HandleHandover(__instance, contract, items, handoverByPlayer, false);
         }
         catch (Exception ex)
         {

@@ -212,10 +212,7 @@ namespace Schedule1Opps
         {
             // Uses the same parsing rule as ParseKey, with F7 when the hotkey is blank or
             // unrecognised.
-            return !string.IsNullOrEmpty(Hotkey.Value)
-                && System.Enum.TryParse(Hotkey.Value.Trim(), true, out KeyCode key)
-                ? key
-                : KeyCode.F7;
+            return ParseKey(Hotkey.Value, KeyCode.F7);
         }
     }
 }

@@ -1003,8 +1003,8 @@ namespace Schedule1Opps
                 }
             }
             // The required tier comes from the customer's standards in the freshly built profile.
-            int required2 = Archetypes.RequiredQuality(profile.Standards);
-            if (lowest < 0) lowest = required2; // nothing readable: treat as matching, never invent a grudge
+            int requiredQuality = Archetypes.RequiredQuality(profile.Standards);
+            if (lowest < 0) lowest = requiredQuality; // nothing readable: treat as matching, never invent a grudge
 
             DealObservation deal = new DealObservation
             {
@@ -1015,7 +1015,7 @@ namespace Schedule1Opps
                 QuantityMatch = Mathf.Clamp01(match),
                 RelationshipDrop = drop,
                 LowestQuality = lowest,
-                RequiredQuality = required2,
+                RequiredQuality = requiredQuality,
                 Payment = contract != null ? contract.Payment : 0f,
                 Units = units,
                 Drug = profile.Drug
@@ -1034,7 +1034,7 @@ namespace Schedule1Opps
             _lastDealAt = Time.unscaledTime;
 
             DebugLog("handover " + id + " cancelled=" + cancelled + " match=" + deal.QuantityMatch +
-                     " quality=" + lowest + "/" + required2 + " byPlayer=" + handoverByPlayer);
+                     " quality=" + lowest + "/" + requiredQuality + " byPlayer=" + handoverByPlayer);
 
             // The day is passed explicitly here; the remote path relies on the Day field inside
             // the observation instead.

@@ -145,8 +145,7 @@ namespace Schedule1Opps
             string name = SafeName(npc);
             // These defaults stand when CustomerData is null: standards 2, and zero spend and zero
             // orders.
-            int taste = 2;
-            float disposition = 0f;
+            int standards = 2;
             float minSpend = 0f;
             float maxSpend = 0f;
             int minOrders = 0;
@@ -154,7 +153,7 @@ namespace Schedule1Opps
             CustomerData data = customer.CustomerData;
             if (data != null)
             {
-                taste = (int)data.Standards;
+                standards = (int)data.Standards;
                 minSpend = data.MinWeeklySpend;
                 maxSpend = data.MaxWeeklySpend;
                 minOrders = data.MinOrdersPerWeek;
@@ -201,7 +200,7 @@ namespace Schedule1Opps
                 Id = id,
                 Name = name,
                 Drug = BestDrug(customer),
-                Standards = Math.Max(0, Math.Min(4, taste)),
+                Standards = Math.Max(0, Math.Min(4, standards)),
                 Affinity = 0f,
                 Addiction = addiction,
                 Relationship = normalRelation,
