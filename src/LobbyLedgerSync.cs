@@ -117,7 +117,7 @@ internal sealed class LobbyLedgerSync
 		_chunks.Clear();
 		_total = 0;
 		_hash = null;
-		_nonce = Guid.NewGuid().ToString("N").Substring(0, 12);
+		_nonce = NewNonce();
 		_deadline = UnityEngine.Time.unscaledTime + RequestTimeoutSeconds;
 		_nextRequest = UnityEngine.Time.unscaledTime + RequestRetrySeconds;
 		if (manual) _mod.LedgerMessage("Refresh", "Asking the host for its ledger...");

@@ -14,7 +14,7 @@ using Schedule1Opps.Core;
 namespace Schedule1Opps
 {
     /// <summary>
-    /// Builds ledger profiles for cops. Police are not <c>Il2CppScheduleOne.NPCs.CustomerData</c>,
+    /// Builds ledger profiles for cops. Police are not <c>Il2CppScheduleOne.Economy.CustomerData</c>,
     /// so they never pass through the drug-customer scanner; this sensor mirrors
     /// that scanner's profile shape and calls the same engine observation path.
     /// </summary>

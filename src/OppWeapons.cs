@@ -59,7 +59,7 @@ internal static partial class OppWeapons
     /// -1 until a catalog is built. After that it holds the ItemsAddedAtRuntime count seen at build
     /// time, which EnsureCatalog compares against to detect newly added items.
     /// </summary>
-    private static int _runtimeWeaponCount = -1;
+    private static int _runtimeItemCount = -1;
     private static IntPtr _playerPointer;
     private static bool _warnedEmpty;
 
@@ -82,7 +82,7 @@ internal static partial class OppWeapons
         FailedWeapons.Clear();
         _nextCatalogScan = 0f;
         _nextLoadoutScan = 0f;
-        _runtimeWeaponCount = -1;
+        _runtimeItemCount = -1;
         _playerPointer = IntPtr.Zero;
         _warnedEmpty = false;
     }
@@ -315,15 +315,15 @@ internal static partial class OppWeapons
     /// when the number of runtime-added items changes.</summary>
     private static bool EnsureCatalog()
     {
-        // registered stays -1 when ItemsAddedAtRuntime is null, and -1 is also the initial
-        // _runtimeWeaponCount, so those values compare equal.
-        int registered = -1;
+        // runtimeCount stays -1 when ItemsAddedAtRuntime is null, and -1 is also the initial
+        // _runtimeItemCount, so those values compare equal.
+        int runtimeCount = -1;
         try
         {
             Registry registry = Singleton<Registry>.Instance;
             if (registry == null) return false;
             if (registry.ItemsAddedAtRuntime != null)
-                registered = registry.ItemsAddedAtRuntime.Count;
+                runtimeCount = registry.ItemsAddedAtRuntime.Count;
         }
         catch { return false; }
 
@@ -331,10 +331,10 @@ internal static partial class OppWeapons
         // Otherwise it rescans at most every 3 seconds. Example: the count moves from 40 to 42,
         // and the next allowed scan rebuilds the catalog; until then the old catalog keeps
         // serving.
-        if (_choices != null && _choices.Count > 0 && registered == _runtimeWeaponCount) return true;
+        if (_choices != null && _choices.Count > 0 && runtimeCount == _runtimeItemCount) return true;
         if (UnityEngine.Time.unscaledTime < _nextCatalogScan) return _choices != null && _choices.Count > 0;
         _nextCatalogScan = UnityEngine.Time.unscaledTime + 3f;
-        BuildCatalog(registered);
+        BuildCatalog(runtimeCount);
         return _choices != null && _choices.Count > 0;
     }
 
@@ -392,7 +392,7 @@ internal static partial class OppWeapons
         // An empty result also replaces the catalog and records the count. EnsureCatalog then
         // returns false and rescans every 3 seconds.
         _choices = found;
-        _runtimeWeaponCount = runtimeCount;
+        _runtimeItemCount = runtimeCount;
         Definitions.Clear();
         foreach (KeyValuePair<string, ItemDefinition> pair in foundDefinitions)
             Definitions[pair.Key] = pair.Value;
@@ -461,10 +461,10 @@ internal static partial class OppWeapons
         // example, a price of 250 gives 2.5. Items that are not storable, or that throw, score 0.
         try
         {
-            var stored = definition.TryCast<StorableItemDefinition>();
-            if (stored == null) return 0f;
-            float value = stored.CombatUtility;
-            if (value <= 0f) value = stored.BasePurchasePrice / 100f;
+            var storable = definition.TryCast<StorableItemDefinition>();
+            if (storable == null) return 0f;
+            float value = storable.CombatUtility;
+            if (value <= 0f) value = storable.BasePurchasePrice / 100f;
             return value;
         }
         catch { return 0f; }
@@ -671,8 +671,8 @@ internal static class PhoneHooks
     {
         try
         {
-            var startMethod = HarmonyLib.AccessTools.Method(typeof(HomeScreen), "Start", null, null);
-            var postfix = HarmonyLib.AccessTools.Method(typeof(PhoneHooks), nameof(OnHomeScreenStart), null, null);
+            var startMethod = HarmonyLib.AccessTools.Method(typeof(HomeScreen), "Start");
+            var postfix = HarmonyLib.AccessTools.Method(typeof(PhoneHooks), nameof(OnHomeScreenStart));
             if (startMethod == null || postfix == null) return false;
             _harmony = new HarmonyLib.Harmony("schedule1opps.phone");
             _harmony.Patch(startMethod, postfix: new HarmonyLib.HarmonyMethod(postfix));

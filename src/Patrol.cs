@@ -692,14 +692,14 @@ namespace Schedule1Opps
                 return;
             }
 
-            var playerPosF = player.transform.position;
-            var officerPosF = officer.transform.position;
-            var distance = Vector3.Distance(officerPosF, playerPosF);
+            var playerPos = player.transform.position;
+            var officerPos = officer.transform.position;
+            var distance = Vector3.Distance(officerPos, playerPos);
             // Too far off or not reachable: move him to a reachable spot near
             // the player first, or try again later.
-            if (distance > 45f || !HasCompletePath(officerPosF, playerPosF))
+            if (distance > 45f || !HasCompletePath(officerPos, playerPos))
             {
-                if (!TryPointNear(playerPosF, 9f, 16f, out var spot) || !HasCompletePath(spot, playerPosF))
+                if (!TryPointNear(playerPos, 9f, 16f, out var spot) || !HasCompletePath(spot, playerPos))
                 {
                     engine.PostponeVisit(record.Id, day, 1);
                     return;
@@ -709,7 +709,7 @@ namespace Schedule1Opps
                     ((NPC)officer).Movement.Warp(spot);
                     // The distance is taken again from the warp spot so the log shows the walk
                     // that remains.
-                    distance = Vector3.Distance(spot, playerPosF);
+                    distance = Vector3.Distance(spot, playerPos);
                 }
                 catch (Exception ex)
                 {
@@ -736,7 +736,7 @@ namespace Schedule1Opps
 
             // Walk to where the player is standing. If the walk is refused the
             // visit is postponed.
-            try { ((NPC)officer).Movement.SetDestination(playerPosF); }
+            try { ((NPC)officer).Movement.SetDestination(playerPos); }
             catch (Exception ex)
             {
                 OppsMod.DebugLog("[police] approach start failed: " + ex.Message);
