@@ -1606,7 +1606,7 @@ namespace Schedule1Opps
                 return null;
             }
 
-            Transform loose = null;
+            Transform visibleFallback = null;
             Transform hiddenFallback = null;
             Queue<Transform> queue = new Queue<Transform>();
             queue.Enqueue(home.transform);
@@ -1645,9 +1645,9 @@ namespace Schedule1Opps
                         }
                         else if (IsVisible(child))
                         {
-                            if (loose == null)
+                            if (visibleFallback == null)
                             {
-                                loose = child;
+                                visibleFallback = child;
                             }
                         }
                         else if (hiddenFallback == null)
@@ -1660,9 +1660,9 @@ namespace Schedule1Opps
                 }
             }
 
-            if (loose != null)
+            if (visibleFallback != null)
             {
-                return loose;
+                return visibleFallback;
             }
 
             if (hiddenFallback != null)
@@ -1922,8 +1922,7 @@ namespace Schedule1Opps
         {
             try
             {
-                Scene scn = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
-                return scn.name ?? "?";
+                return SceneManager.GetActiveScene().name ?? "?";
             }
             catch
             {

@@ -832,9 +832,9 @@ namespace Schedule1Opps
                     record.TimesSettled + (record.TimesSettled == 1 ? " settlement." : " settlements."), SmallSize, Muted, false);
             if (!record.IsPolice)
             {
-                List<string> tribute = engine.TributeFactors(record);
-                if (tribute.Count > 0)
-                    Line(card, "Tribute modifiers: " + string.Join("  |  ", tribute.ToArray()), SmallSize, Muted, false);
+                List<string> tributeFactors = engine.TributeFactors(record);
+                if (tributeFactors.Count > 0)
+                    Line(card, "Tribute modifiers: " + string.Join("  |  ", tributeFactors.ToArray()), SmallSize, Muted, false);
             }
 
             if (record.Scars.Count > 0)
@@ -1146,23 +1146,21 @@ namespace Schedule1Opps
             {
                 Line(reset, "WIPE THE LEDGER FOR THIS SAVE?", BodySize, Blood, true);
                 Line(reset, "This cannot be undone from inside the game. The file is archived first, so it can be recovered from UserData/Schedule1Opps if needed.", SmallSize, Muted, false);
+                Transform confirm = Row(reset, 8f);
+                // YES disarms the confirmation before calling _reset, so the redraw shows the
+                // plain button again whatever the reset did.
+                AddButton(confirm, "YES, RESET", null, 58f, true, delegate
                 {
-                    Transform confirm = Row(reset, 8f);
-                    // YES disarms the confirmation before calling _reset, so the redraw shows the
-                    // plain button again whatever the reset did.
-                    AddButton(confirm, "YES, RESET", null, 58f, true, delegate
-                    {
-                        _confirmReset = false;
-                        if (_reset != null)
-                            _reset();
-                        Refresh();
-                    }, ButtonGold);
-                    AddButton(confirm, "CANCEL", null, 58f, true, delegate
-                    {
-                        _confirmReset = false;
-                        Refresh();
-                    }, ButtonFill);
-                }
+                    _confirmReset = false;
+                    if (_reset != null)
+                        _reset();
+                    Refresh();
+                }, ButtonGold);
+                AddButton(confirm, "CANCEL", null, 58f, true, delegate
+                {
+                    _confirmReset = false;
+                    Refresh();
+                }, ButtonFill);
             }
         }
 
@@ -1382,8 +1380,8 @@ namespace Schedule1Opps
             // every relationship kind counts as a relationship change, and RumourSpread as rumours;
             // other kinds are ignored.
             float cash = 0f;
-            int touched = 0;
-            int stories = 0;
+            int relationships = 0;
+            int rumours = 0;
             for (int i = 0; i < effects.Count; i++)
             {
                 Effect effect = effects[i];
@@ -1391,9 +1389,9 @@ namespace Schedule1Opps
                     cash += effect.Amount;
                 else if (effect.Kind == EffectKind.RelationshipChange || effect.Kind == EffectKind.RecoveryRelation
                     || effect.Kind == EffectKind.SetRelationship)
-                    touched++;
+                    relationships++;
                 else if (effect.Kind == EffectKind.RumourSpread)
-                    stories++;
+                    rumours++;
             }
 
             List<string> parts = new List<string>();
@@ -1401,10 +1399,10 @@ namespace Schedule1Opps
             // -150 and show as "-" plus the money text for 150.
             if (Math.Abs(cash) >= 0.5f)
                 parts.Add((cash < 0f ? "-" : "+") + Core.Text.Money(Math.Abs(cash)));
-            if (touched > 0)
-                parts.Add(touched + (touched == 1 ? " relationship changed" : " relationships changed"));
-            if (stories > 0)
-                parts.Add(stories + (stories == 1 ? " rumour spread" : " rumours spread"));
+            if (relationships > 0)
+                parts.Add(relationships + (relationships == 1 ? " relationship changed" : " relationships changed"));
+            if (rumours > 0)
+                parts.Add(rumours + (rumours == 1 ? " rumour spread" : " rumours spread"));
             if (parts.Count == 0)
                 return "No immediate consequences.";
             return string.Join("  |  ", parts.ToArray());
@@ -1497,7 +1495,7 @@ namespace Schedule1Opps
             image.raycastTarget = true;
 
             VerticalLayoutGroup layout = card.AddComponent<VerticalLayoutGroup>();
-            layout.padding = new RectOffset(ButtonSize, ButtonSize, 16, 18);
+            layout.padding = new RectOffset(20, 20, 16, 18);
             layout.spacing = 6f;
             layout.childControlWidth = true;
             layout.childControlHeight = true;
