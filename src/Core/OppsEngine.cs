@@ -196,7 +196,7 @@ public sealed partial class OppsEngine
         return Notoriety * Balance.TributeNotorietyFactor * Math.Max(1, r.Rank) / Balance.MaxRank;
     }
 
-    private float Multiplier(CustomerRecord r)
+    private float TributeMultiplier(CustomerRecord r)
     {
         float m = Archetypes.TributeMultiplier(r.Archetype) * Balance.DifficultyScale * (1f + r.TributeBump);
         if (!string.IsNullOrEmpty(r.PactWith)) m *= Balance.PactTributeMultiplier;
@@ -210,7 +210,7 @@ public sealed partial class OppsEngine
         if (r == null) return 0f;
         if (r.IsPolice) return BribeFor(r);
         float raw = Balance.TributeBase(Math.Max(1, r.Rank)) + r.Profile.WeeklySpend * Balance.TributeSpendShare + HeatShare(r);
-        return Math.Max(5f, Round5(raw * Multiplier(r)));
+        return Math.Max(5f, Round5(raw * TributeMultiplier(r)));
     }
 
     public List<string> TributeFactors(CustomerRecord r)
