@@ -715,12 +715,12 @@ namespace Schedule1Opps
                     return false;
                 }
 
-                if (!Physics.Raycast(gm.OverlayCamera.ScreenPointToRay(UnityEngine.Input.mousePosition), out RaycastHit rch, 2f, 1 << overlayLayer))
+                if (!Physics.Raycast(gm.OverlayCamera.ScreenPointToRay(UnityEngine.Input.mousePosition), out RaycastHit hit, 2f, 1 << overlayLayer))
                 {
                     return false;
                 }
 
-                return rch.collider != null && rch.collider.gameObject.name == "Button";
+                return hit.collider != null && hit.collider.gameObject.name == "Button";
             }
             catch (Exception ex)
             {
@@ -993,10 +993,10 @@ namespace Schedule1Opps
 
             try
             {
-                Font llr = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
-                if (llr != null)
+                Font legacyFont = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+                if (legacyFont != null)
                 {
-                    return llr;
+                    return legacyFont;
                 }
             }
             catch
